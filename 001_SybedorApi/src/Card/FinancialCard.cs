@@ -1,0 +1,72 @@
+/*
+ * Parses magnetic-stripe track text into a card number, a name and a two-digit expiry year and
+ * month. Input that starts with neither "%B" nor ";" leaves every field null or zero.
+ */
+using System;
+using System.Text;
+namespace Sybedor.Api.Card {
+	public class FinancialCard {
+		private String mNumber;
+		private String mName;
+		private int mExpiryMonth;
+		private int mExpiryYear;
+		
+		public FinancialCard(String data) {
+			if (data == null) {
+				throw new ArgumentNullException("The data is null");
+			}
+			// Track 1 layout: the number runs from after "%B" to the first '^', the name lies
+			// between the first and last '^', and YYMM follows. "%B1234^DOE/J^2512" gives 1234,
+			// DOE/J, year 25, month 12. With only one '^', no name is set and the expiry is read
+			// after that single '^'.
+			if (data.StartsWith("%B")) {
+				int offsetNumberEnd = data.IndexOf('^');
+				int offsetExpEnd = data.LastIndexOf('^');
+				if (offsetNumberEnd > 0) {
+					mNumber = data.Substring(2,offsetNumberEnd - 2);
+				}
+				if (offsetNumberEnd < offsetExpEnd) {
+					mName = data.Substring(offsetNumberEnd + 1, offsetExpEnd - offsetNumberEnd - 1).Trim();
+				}
+				if (offsetExpEnd > 0 && offsetExpEnd + 4 < data.Length) {
+					// Each digit comes from the low four bits of its character, so '2' (0x32)
+					// counts as 2.
+					mExpiryYear = (data[offsetExpEnd + 1] & 0x0F) * 10 + (data[offsetExpEnd + 2] & 0x0F);
+					mExpiryMonth = (data[offsetExpEnd + 3] & 0x0F) * 10 + (data[offsetExpEnd + 4] & 0x0F);
+				}
+			}
+			else if (data.StartsWith(";")) {
+				int offsetStart = data.IndexOf('=');
+				if (offsetStart > 0 && offsetStart + 4 < data.Length) {
+					mNumber = data.Substring(1, offsetStart - 1);
+					mExpiryYear = (data[offsetStart + 1] & 0x0F) * 10 + (data[offsetStart + 2] & 0x0F);
+					mExpiryMonth = (data[offsetStart + 3] & 0x0F) * 10 + (data[offsetStart + 4] & 0x0F);
+				}
+			}
+		}
+		
+		public  String GetNumber() {
+			return mNumber;
+		}
+		
+		public String GetName() {
+			return mName;
+		}
+		
+		public int GetExpiryMonth() {
+			return mExpiryMonth;
+		}
+		
+		public int GetExpiryYear() {
+			return mExpiryYear;
+		}
+		public override String ToString() {
+			StringBuilder sb = new StringBuilder();
+			sb.Append("Number=" + mNumber);
+			sb.Append(",Name=" + mName);
+			sb.Append(",ExpMonth=" + mExpiryMonth);
+			sb.Append(",ExpYear=" + mExpiryYear);
+			return sb.ToString();
+		}
+	}
+}

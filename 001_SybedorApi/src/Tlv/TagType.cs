@@ -1,0 +1,8 @@
+namespace Sybedor.Api.Tlv
+{
+    public enum TagType
+    {
+        PRIMITIVE = 0,
+        CONSTRUCTED = 1
+    }
+}

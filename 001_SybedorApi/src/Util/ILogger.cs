@@ -1,0 +1,7 @@
+namespace Sybedor.Api.Util
+{
+    public interface ILogger
+    {
+        void WriteLine(string s);
+    }
+}

@@ -1,0 +1,7 @@
+namespace PinpadDemo
+{
+    internal class TransactionAbortedException : TransactionException
+    {
+        public TransactionAbortedException(string message) : base(message) {}
+    }
+}

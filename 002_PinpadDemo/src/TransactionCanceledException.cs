@@ -1,0 +1,7 @@
+namespace PinpadDemo
+{
+    internal class TransactionCanceledException : TransactionException
+    {
+        public TransactionCanceledException(string message) : base(message) {}
+    }
+}

@@ -1,0 +1,7 @@
+namespace PinpadDemo
+{
+    internal class TransactionDeniedException : TransactionException
+    {
+        public TransactionDeniedException(string message) : base(message) {}
+    }
+}

@@ -19,7 +19,7 @@ namespace Sybedor.Api.RFID
         public const int CARD_FELICA            = 11;
         public const int CARD_ST_SRI           = 12;
 
-        public bool hyatt64Card;
+        public bool brisavan64Card;
         public int channel;
         public int type;
         public byte[] uid;

@@ -155,6 +155,10 @@ namespace PinpadStub
         // send no reply, or throws DeviceError for a non-zero status.
         private byte[] Handle(int command, byte[] data)
         {
+            if (mTurnedOff)
+            {
+                return null;
+            }
             switch (command)
             {
                 case 0x31: return HandleCrypto(data);

@@ -39,6 +39,12 @@ namespace Sybedor.Api.Tests
             pinpad.UiFillRectangle(0, 0, 2, 2, Pinpad.Pinpad.COLOR_INVERTED);
             pinpad.UiPutPixel(127, 127, Pinpad.Pinpad.COLOR_BLACK);
             pinpad.UiSetContrast(30);
+            pinpad.UiSetKeyTone(1000, 50, 10);
+            pinpad.UiKeyboardControl(true);
+            pinpad.UiEnableNumericMode(0, 0, Pinpad.Pinpad.LANG_ENGLISH, new byte[] { (byte)'#' });
+            pinpad.UiDisableNumericMode();
+            pinpad.UiStartAnimation(0, 40, Pinpad.Pinpad.ANIM_BUSY, true);
+            pinpad.UiStopAnimation(Pinpad.Pinpad.ANIM_ALL);
             // a 10x12 image, black where x == y or x == 9: rows 8..11 go in the second band of column bytes
             int[] argb = new int[10 * 12];
             for (int i = 0; i < argb.Length; i++)
@@ -66,6 +72,60 @@ namespace Sybedor.Api.Tests
             string log = File.ReadAllText(Path.Combine(dir, "display.log"));
             Assert.Contains("text 0,16 16x4 font 1 codepage 0: Total 12.50", log);
             Assert.Contains("button 1: Back", log);
+            pinpad.Dispose();
+        }
+
+        [Fact]
+        public void LoadedImagesAndTheLogoReachTheScreen()
+        {
+            PinpadDevice device;
+            Pinpad.Pinpad pinpad = PinpadTests.Connect(out device);
+            string dir = Recordings(device);
+            int black = unchecked((int)0xFF000000);
+            int[] checker = { black, -1, -1, black, 0x00FF00, black };
+            pinpad.UiLoadImage(5, "checker", Pinpad.Pinpad.IMAGE_FORMAT_COLOR_565, 3, 2, checker, percents => false);
+            pinpad.UiLoadImage(6, "file", 1, 1, new byte[2100], percents => false);
+            pinpad.UiShowImage(6, 0, 0);
+            pinpad.UiShowImage(5, 100, 50);
+            bool[,] screen = ReadPbm(Path.Combine(dir, "screen.pbm"));
+            for (int i = 0; i < checker.Length; i++)
+            {
+                Assert.Equal(checker[i] == black, screen[100 + i % 3, 50 + i / 3]);
+            }
+            Assert.Contains("image 6 'file' (format 6, 2100 bytes)", File.ReadAllText(Path.Combine(dir, "display.log")));
+
+            pinpad.UiLoadLogo(1, 2, 2, 9, new[] { black, -1, -1, -1, -1, -1, -1, -1, -1, -1, -1, -1, -1, -1, -1, -1, -1, black });
+            pinpad.UiInitScreen();
+            screen = ReadPbm(Path.Combine(dir, "screen.pbm"));
+            Assert.True(screen[1, 2] && screen[2, 10] && !screen[2, 2] && !screen[100, 50]);
+            pinpad.Dispose();
+        }
+
+        [Fact]
+        public void KeysTypedByThePersonReachTheHost()
+        {
+            PinpadDevice device;
+            Pinpad.Pinpad pinpad = PinpadTests.Connect(out device);
+            Recordings(device);
+            device.PressKey("7");
+            Assert.Equal('7', pinpad.UiReadKey());
+
+            device.EnterPin("150");
+            Assert.Equal(150, pinpad.UiEnterGratuity(3000, true, 10000, 200));
+            device.PressKey("ENTER");
+            Assert.Equal(200, pinpad.UiEnterGratuity(3000, true, 10000, 200));
+
+            pinpad.UiShowChoiceList(30, "Pay with", new[] { "Card", "Cash", "Voucher" });
+            Assert.Equal(Pinpad.Pinpad.ERROR_NO_DATA, Assert.Throws<Pinpad.PinpadException>(() => pinpad.UiGetChoiceListSelectedItem()).ErrorCode);
+            device.PressKey("3");
+            Assert.Equal(2, pinpad.UiGetChoiceListSelectedItem());
+            pinpad.UiDismissChoiceList();
+
+            pinpad.UiPromptStart(Pinpad.Pinpad.LANG_ENGLISH, 3, 0, 6, 42, 30);
+            Assert.Throws<Pinpad.PinpadException>(() => pinpad.UiPromptCheck());
+            device.EnterPin("25");
+            Assert.Equal("25", System.Text.Encoding.ASCII.GetString(pinpad.UiPromptCheck()));
+            pinpad.UiPromptStop(0, 0, 0, 0, 0, 0);
             pinpad.Dispose();
         }
     }

@@ -1068,6 +1068,7 @@ namespace Sybedor.Api.Pinpad
         {
             MemoryStream s = new MemoryStream();
             s.WriteByte(0x05);
+            s.WriteByte((byte)type);
             s.WriteByte((byte)data.Length);
             s.Write(data, 0, data.Length);
             return ExecuteCmd(COMMAND_CA, s.ToArray());
@@ -3651,7 +3652,7 @@ namespace Sybedor.Api.Pinpad
             {
                 throw new NullReferenceException("The argb is null");
             }
-            if (x < 0 || height < 0)
+            if (x < 0 || y < 0)
             {
                 throw new ArgumentException("The position of image is illegal");
             }
@@ -3714,7 +3715,7 @@ namespace Sybedor.Api.Pinpad
             {
                 throw new NullReferenceException("The argb is null");
             }
-            if (x < 0 || height < 0)
+            if (x < 0 || y < 0)
             {
                 throw new ArgumentException("The position of image is illegal");
             }

@@ -39,14 +39,14 @@ namespace Sybedor.Api.Tests
             Assert.Equal(data, Crypto.Decrypt3DESECB(key2, Crypto.Encrypt3DESECB(key2, data)));
         }
 
-        private static byte[] Xor(byte[] a, byte[] b)
+        internal static byte[] Xor(byte[] a, byte[] b)
         {
             byte[] r = new byte[a.Length];
             for (int i = 0; i < a.Length; i++) r[i] = (byte)(a[i] ^ b[i]);
             return r;
         }
 
-        private static byte[] Slice(byte[] a, int offset)
+        internal static byte[] Slice(byte[] a, int offset)
         {
             byte[] r = new byte[8];
             System.Array.Copy(a, offset, r, 0, 8);

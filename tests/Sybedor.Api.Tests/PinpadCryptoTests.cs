@@ -38,9 +38,9 @@ namespace Sybedor.Api.Tests
             byte[] macKey = CryptoTests.Hex("89ABCDEF01234567 76543210FEDCBA98");
             pinpad.cryptoExchangeCBCKey(Pinpad.Pinpad.KEY_DATA_ENC, Pinpad.Pinpad.KEY_MAC3, 0x03, 1, Crypto.Encrypt3DESCBC(key, macKey));
             byte[] left = CryptoTests.Hex("89ABCDEF01234567");
-            byte[] chained = Crypto.EncryptDES(Xor(Crypto.EncryptDES(Slice(data, 0), left), Slice(data, 8)), left);
+            byte[] chained = Crypto.EncryptDES(CryptoTests.Xor(Crypto.EncryptDES(CryptoTests.Slice(data, 0), left), CryptoTests.Slice(data, 8)), left);
             Assert.Equal(chained, pinpad.Crypto3DESCBCMAK(Pinpad.Pinpad.MAC_MODE_1, Pinpad.Pinpad.KEY_MAC3, NoVector, NoVariant, data));
-            Assert.Equal(Crypto.Encrypt3DESECB(macKey, Slice(data, 0)), pinpad.Crypto3DESCBCMAK(Pinpad.Pinpad.MAC_MODE_3, Pinpad.Pinpad.KEY_MAC3, NoVector, NoVariant, Slice(data, 0)));
+            Assert.Equal(Crypto.Encrypt3DESECB(macKey, CryptoTests.Slice(data, 0)), pinpad.Crypto3DESCBCMAK(Pinpad.Pinpad.MAC_MODE_3, Pinpad.Pinpad.KEY_MAC3, NoVector, NoVariant, CryptoTests.Slice(data, 0)));
 
             using (SHA256 sha = SHA256.Create())
             {
@@ -55,19 +55,6 @@ namespace Sybedor.Api.Tests
             pinpad.SysRestart();
             Assert.Equal(0x03, pinpad.CryptoCheckKey(Pinpad.Pinpad.KEY_MAC3)[0]);
             pinpad.Dispose();
-        }
-
-        private static byte[] Slice(byte[] a, int offset)
-        {
-            byte[] r = new byte[8];
-            Array.Copy(a, offset, r, 0, 8);
-            return r;
-        }
-
-        private static byte[] Xor(byte[] a, byte[] b)
-        {
-            for (int i = 0; i < a.Length; i++) a[i] ^= b[i];
-            return a;
         }
 
         [Fact]
@@ -87,7 +74,7 @@ namespace Sybedor.Api.Tests
             Assert.Equal(Crypto.Encrypt3DESECB(dataKey, data), pinpad.DukptEncryptECBOnline(NoVector, data));
             byte[] iv = CryptoTests.Hex("0102030405060708");
             Assert.Equal(Crypto.Encrypt3DESCBC(dataKey, iv, data), pinpad.DukptEncryptCBCOnline(iv, data));
-            Assert.Equal(Crypto.Encrypt3DESECB(Crypto.CalculateMacKey(ksn, ipek), Slice(data, 0)), pinpad.DukptCalculateMACOnline(NoVector, Slice(data, 0)));
+            Assert.Equal(Crypto.Encrypt3DESECB(Crypto.CalculateMacKey(ksn, ipek), CryptoTests.Slice(data, 0)), pinpad.DukptCalculateMACOnline(NoVector, CryptoTests.Slice(data, 0)));
             pinpad.Dispose();
         }
 

@@ -37,14 +37,8 @@ namespace Sybedor.Api.Tests
             pinpad.UiEnterPin(true);
             byte[] block = pinpad.UiVerifyPINOnline(0, Pinpad.Pinpad.ISO0, new byte[16], Pinpad.Pinpad.KEY_PIN, System.Text.Encoding.ASCII.GetBytes("4111111111111111"));
             // ISO 9564 format 0: 0 L PIN F..F XOR 0000 and the 12 PAN digits before the check digit
-            Assert.Equal(CryptoTests.Hex("0543215FFFFFFFFF"), Xor(Crypto.Decrypt3DESECB(pinKey, block), CryptoTests.Hex("0000111111111111")));
+            Assert.Equal(CryptoTests.Hex("0543215FFFFFFFFF"), CryptoTests.Xor(Crypto.Decrypt3DESECB(pinKey, block), CryptoTests.Hex("0000111111111111")));
             pinpad.Dispose();
-        }
-
-        private static byte[] Xor(byte[] a, byte[] b)
-        {
-            for (int i = 0; i < a.Length; i++) a[i] ^= b[i];
-            return a;
         }
 
         [Fact]

@@ -4,7 +4,7 @@ namespace TouchChipStub
 {
     public partial class TouchChipModule
     {
-        public const int RESOLUTION = 500;
+        private const int RESOLUTION = 500;
 
         /// <summary>
         /// Lays out one record for the placed finger: the general header (36 bytes for ANSI with

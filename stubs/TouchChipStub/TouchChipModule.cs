@@ -13,23 +13,23 @@ namespace TouchChipStub
 {
     public partial class TouchChipModule
     {
-        public const int SLOT_COUNT = 16;
-        public const int MAX_CHUNK = 2044;
+        private const int SLOT_COUNT = 16;
+        private const int MAX_CHUNK = 2044;
 
         // The absolute values of the PT error codes the module answers with.
-        public const int PT_OK = 0;
-        public const int PT_ERR_UNKNOWN_CMD = 1;
-        public const int PT_ERR_BAD_CMD_LENGTH = 2;
-        public const int PT_NO_DATA = 5;
-        public const int PT_ERR_BAD_PARAMETER = 10;
-        public const int PT_ERR_BUFFER_TOO_BIG = 14;
-        public const int PT_ERR_NO_MEM_FOR_DATA = 15;
-        public const int PT_ERR_BAD_TEMPLATE = 24;
-        public const int PT_ERR_SLOT_NOT_FOUND = 25;
-        public const int PT_ERR_NO_CAPTURED_SAMPLE = 29;
-        public const int PT_ERR_TIMEOUT_ELAPSED = 30;
-        public const int PT_WARN_VERIFICATION_FAILED = 33;
-        public const int PT_ERR_NOT_SUPPORTED = 43;
+        private const int PT_OK = 0;
+        private const int PT_ERR_UNKNOWN_CMD = 1;
+        private const int PT_ERR_BAD_CMD_LENGTH = 2;
+        private const int PT_NO_DATA = 5;
+        private const int PT_ERR_BAD_PARAMETER = 10;
+        private const int PT_ERR_BUFFER_TOO_BIG = 14;
+        private const int PT_ERR_NO_MEM_FOR_DATA = 15;
+        private const int PT_ERR_BAD_TEMPLATE = 24;
+        private const int PT_ERR_SLOT_NOT_FOUND = 25;
+        private const int PT_ERR_NO_CAPTURED_SAMPLE = 29;
+        private const int PT_ERR_TIMEOUT_ELAPSED = 30;
+        private const int PT_WARN_VERIFICATION_FAILED = 33;
+        private const int PT_ERR_NOT_SUPPORTED = 43;
 
         /// <summary>Thrown by a command handler to answer with a non-zero status.</summary>
         private class ModuleError : Exception

@@ -142,8 +142,8 @@ namespace Sybedor.Api.RFID
                 throw new RFIDException(-6);
             }
             // The result keeps the reply's first byte and then everything from offset 9 on: a
-            // 20-byte reply yields 12 bytes. Read and Write check indexes 1 and 2 and take data
-            // from index 3.
+            // 20-byte reply yields 12 bytes. Read, Write and the Smart Tag writes check the status
+            // flags at indexes 1 and 2; Read takes data from index 3.
             byte[] readData = new byte[outBuf.Length - 8];
             readData[0] = outBuf[0]; // length
             Array.Copy(outBuf, 9, readData, 1, readData.Length - 1);
@@ -266,7 +266,7 @@ namespace Sybedor.Api.RFID
                 byte[] outBuf;
                 outBuf = TransmitRawCommand(8, buf, size);
                 // check result
-                if (outBuf[0] != 0 || outBuf[1] != 0) {
+                if (outBuf[1] != 0 || outBuf[2] != 0) {
                     // not successful
                     throw new RFIDException(-20);
                 }
@@ -378,7 +378,7 @@ namespace Sybedor.Api.RFID
             byte[] outBuf = TransmitRawCommand(8, buf, size);
 
             // check result
-            if (outBuf[0] != 0 || outBuf[1] != 0) {
+            if (outBuf[1] != 0 || outBuf[2] != 0) {
                 // not successful
                 throw new RFIDException(-20);
             }

@@ -1,3 +1,4 @@
+using System;
 using System.Text;
 using System.Threading;
 using PinpadStub;
@@ -6,19 +7,26 @@ using Xunit;
 
 namespace Sybedor.Api.Tests
 {
-    public class RfidTests
+    public class RfidTests : IDisposable
     {
         private static readonly byte[] TransportKey = { 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF };
+        private PinpadDevice mDevice;
+        private Pinpad.Pinpad mPinpad;
+
+        public void Dispose()
+        {
+            mPinpad.Dispose();
+        }
 
         /// <summary>Places a card of the kind, enables detection through Pinpad.GetRfid and returns the card handed to OnCardDetect.</summary>
-        private static T Detect<T>(string kind, out Pinpad.Pinpad pinpad, out PinpadDevice device) where T : ContactlessCard
+        private T Detect<T>(string kind) where T : ContactlessCard
         {
-            pinpad = PinpadTests.Connect(out device);
-            RC663 rfid = pinpad.GetRfid(-1);
+            mPinpad = PinpadTests.Connect(out mDevice);
+            RC663 rfid = mPinpad.GetRfid(-1);
             ContactlessCard card = null;
             ManualResetEvent detected = new ManualResetEvent(false);
             rfid.OnCardDetect += (sender, e) => { card = e.Card; detected.Set(); };
-            device.PlaceCard(kind);
+            mDevice.PlaceCard(kind);
             rfid.Enable();
             Assert.True(detected.WaitOne(5000));
             return Assert.IsType<T>(card);
@@ -34,38 +42,30 @@ namespace Sybedor.Api.Tests
         [Fact]
         public void MifareClassicIsDetectedAndWrittenAfterAuthentication()
         {
-            Pinpad.Pinpad pinpad;
-            PinpadDevice device;
-            ISO14443Card card = Detect<ISO14443Card>("mifare1k", out pinpad, out device);
+            ISO14443Card card = Detect<ISO14443Card>("mifare1k");
             Assert.Equal(ContactlessCard.CARD_MIFARE_CLASSIC_1K, card.type);
             Assert.Equal(4, card.uid.Length);
             card.Authenticate('A', 4, TransportKey);
             card.Write16(5, Bytes(16, 1));
             Assert.Equal(Bytes(16, 1), card.Read16(5));
-            pinpad.Dispose();
         }
 
         [Fact]
         public void MifareAuthenticationFailureNeedsANewAuthentication()
         {
-            Pinpad.Pinpad pinpad;
-            PinpadDevice device;
-            ISO14443Card card = Detect<ISO14443Card>("mifare1k", out pinpad, out device);
+            ISO14443Card card = Detect<ISO14443Card>("mifare1k");
             card.Authenticate('A', 8, TransportKey);
             Assert.Throws<RFIDException>(() => card.Authenticate('A', 8, new byte[6]));
             Assert.Throws<RFIDException>(() => card.Read16(8));
             card.LoadKey(2, 'B', TransportKey);
             card.Authenticate('B', 8, 2);
             Assert.Equal(16, card.Read16(8).Length);
-            pinpad.Dispose();
         }
 
         [Fact]
         public void UltralightCAuthenticatesWithTheKeySetAndWritesPages()
         {
-            Pinpad.Pinpad pinpad;
-            PinpadDevice device;
-            ISO14443Card card = Detect<ISO14443Card>("ultralightc", out pinpad, out device);
+            ISO14443Card card = Detect<ISO14443Card>("ultralightc");
             Assert.Equal(ContactlessCard.CARD_MIFARE_ULTRALIGHT, card.type);
             byte[] key = Bytes(16, 0x40);
             card.ulcSetKey(key);
@@ -73,15 +73,12 @@ namespace Sybedor.Api.Tests
             Assert.Throws<RFIDException>(() => card.ulcAuthenticate(Bytes(16, 0)));
             card.Write16(4, Bytes(16, 9));
             Assert.Equal(Bytes(4, 9), card.Read16(4)[..4]);
-            pinpad.Dispose();
         }
 
         [Fact]
         public void Iso15693TagIsDetectedWithItsSystemInformationAndWritten()
         {
-            Pinpad.Pinpad pinpad;
-            PinpadDevice device;
-            ISO15693Card card = Detect<ISO15693Card>("iso15693", out pinpad, out device);
+            ISO15693Card card = Detect<ISO15693Card>("iso15693");
             Assert.Equal(8, card.uid.Length);
             Assert.Equal(4, card.blockSize);
             Assert.Equal(28, card.maxBlocks);
@@ -90,15 +87,12 @@ namespace Sybedor.Api.Tests
             card.WriteDSFID(0x21);
             card.LockDSFID();
             Assert.Throws<RFIDException>(() => card.WriteDSFID(0x22));
-            pinpad.Dispose();
         }
 
         [Fact]
         public void Iso15693WriteRetriesWithTheOptionFlagAndVerifiesByReading()
         {
-            Pinpad.Pinpad pinpad;
-            PinpadDevice device;
-            ISO15693Card card = Detect<ISO15693Card>("iso15693", out pinpad, out device);
+            ISO15693Card card = Detect<ISO15693Card>("iso15693");
             card.LockBlock(3);
             Assert.Equal(new byte[] { 0, 1 }, card.GetBlocksSecurityStatus(2, 2));
             // refused, then unanswered with the option flag: the read-back finds the old data
@@ -107,43 +101,34 @@ namespace Sybedor.Api.Tests
             // the option flag stays: unanswered, but the read-back finds the data written
             card.Write(4, Bytes(4, 5));
             Assert.Equal(Bytes(4, 5), card.Read(4, 1));
-            pinpad.Dispose();
         }
 
         [Fact]
         public void FeliCaCardIsDetectedAndWritten()
         {
-            Pinpad.Pinpad pinpad;
-            PinpadDevice device;
-            FeliCaCard card = Detect<FeliCaCard>("felica", out pinpad, out device);
+            FeliCaCard card = Detect<FeliCaCard>("felica");
             Assert.Equal(ContactlessCard.CARD_FELICA, card.type);
             Assert.Equal(8, card.felicaPMm.Length);
             card.Write(0x1009, 1, Bytes(32, 3));
             Assert.Equal(Bytes(32, 3), card.Read(0x1009, 1, 2));
             Assert.Throws<RFIDException>(() => card.Read(0x2009, 0, 1));
-            pinpad.Dispose();
         }
 
         [Fact]
         public void SmartTagWritesReadsBackAndClears()
         {
-            Pinpad.Pinpad pinpad;
-            PinpadDevice device;
-            FeliCaCard card = Detect<FeliCaCard>("felica", out pinpad, out device);
+            FeliCaCard card = Detect<FeliCaCard>("felica");
             byte[] data = Encoding.ASCII.GetBytes(new string('x', 150) + "Smart Tag user memory, over two frames");
             card.SmartTagWrite(16, data);
             Assert.Equal(data, card.SmartTagRead(16, data.Length));
             card.SmartTagClearScreen();
             Assert.Throws<RFIDException>(() => card.SmartTagWrite(2040, data));
-            pinpad.Dispose();
         }
 
         [Fact]
         public void RemovingTheCardEndsWaitRemoveAndResumeDetectsTheNext()
         {
-            Pinpad.Pinpad pinpad;
-            PinpadDevice device;
-            STSRICard card = Detect<STSRICard>("stsri", out pinpad, out device);
+            STSRICard card = Detect<STSRICard>("stsri");
             RC663 rfid = (RC663)card.Module;
             ContactlessCard next = null;
             ManualResetEvent detected = new ManualResetEvent(false);
@@ -151,13 +136,12 @@ namespace Sybedor.Api.Tests
             Thread waiting = new Thread(card.WaitRemove);
             waiting.Start();
             Assert.False(waiting.Join(100));
-            device.RemoveCard();
+            mDevice.RemoveCard();
             Assert.True(waiting.Join(5000));
-            device.PlaceCard("iso15693");
+            mDevice.PlaceCard("iso15693");
             Assert.True(detected.WaitOne(5000));
             Assert.IsType<ISO15693Card>(next);
             rfid.Disable();
-            pinpad.Dispose();
         }
     }
 }

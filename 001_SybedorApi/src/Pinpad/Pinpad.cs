@@ -2540,7 +2540,7 @@ namespace Sybedor.Api.Pinpad
             {
                 throw new PinpadException(ERROR_GENERAL);
             }
-            mEMVLastStatus = (res[0] & 0xFF) + ((res[1] & 0xFF) >> 8);
+            mEMVLastStatus = (res[0] & 0xFF) + ((res[1] & 0xFF) << 8);
             byte[] result = new byte[res.Length - 2];
             Array.Copy(res, 2, result, 0, result.Length);
             return result;
@@ -2600,7 +2600,7 @@ namespace Sybedor.Api.Pinpad
             int day = Int32.Parse(Encoding.UTF8.GetString(data, 8, 2));
             int month = Int32.Parse(Encoding.UTF8.GetString(data, 10, 2));
             int year = Int32.Parse(Encoding.UTF8.GetString(data, 12, 2));
-            DateTime versionDate = new DateTime(year, month, day);
+            DateTime versionDate = new DateTime(2000 + year, month, day);
             return new EMVKernelInfo(versionName, versionType, versionDate);
         }
 

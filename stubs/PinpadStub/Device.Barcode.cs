@@ -41,27 +41,17 @@ namespace PinpadStub
                     mBarcode = null;
                     return new byte[0];
                 case 0x02: // pull: report the scanned barcode again
-                    ScannedBarcode();
+                    Held(mBarcode);
                     SendEvent(EVENT_BARCODE, new byte[0]);
                     return new byte[0];
                 case 0x03: // the barcode, as Barcode.Parse reads it
-                    return ScannedBarcode();
+                    return Held(mBarcode);
                 case 0x04: // stop scanning
                     mBarScanning = false;
                     return new byte[0];
                 default:
                     throw new DeviceError(ERROR_INVALID_COMMAND);
             }
-        }
-
-        private byte[] ScannedBarcode()
-        {
-            byte[] barcode = mBarcode;
-            if (barcode == null)
-            {
-                throw new DeviceError(ERROR_NO_DATA);
-            }
-            return barcode;
         }
     }
 }

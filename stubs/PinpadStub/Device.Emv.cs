@@ -218,9 +218,9 @@ namespace PinpadStub
                         mEmvCvm = EmvCvmEnded;
                         return EMV_SUCCESS;
                     }
-                    if (sw > 0x63C0)
+                    if (sw > 0x63C0 && sw <= 0x63CF)
                     {
-                        return EMV_INVALID_PIN;
+                        return EMV_INVALID_PIN; // tries left
                     }
                     EmvSetBit(0x95, 3, 6); // PIN try limit exceeded
                     mEmvCvmPending = false;
@@ -270,10 +270,8 @@ namespace PinpadStub
                     }
                     return (mEmvTags[checkedTag][data[1] - 1] & (1 << (data[2] - 1))) != 0 ? EMV_SUCCESS : EMV_FAILURE;
                 case 0x18: // load a CA public key: rid, index, method, algorithm, module, exponent (03 or 010001)
-                    byte[] module = new byte[data[5]];
-                    Array.Copy(data, 6, module, 0, module.Length);
-                    byte[] exponent = new byte[data[6 + module.Length]];
-                    Array.Copy(data, 7 + module.Length, exponent, 0, exponent.Length);
+                    byte[] module = ChipCard.Slice(data, 6, data[5]);
+                    byte[] exponent = ChipCard.Slice(data, 7 + module.Length, data[6 + module.Length]);
                     string e = BitConverter.ToString(exponent);
                     if (module.Length == 0 || (e != "03" && e != "01-00-01"))
                     {
@@ -286,9 +284,7 @@ namespace PinpadStub
                 case 0x1A: // set a tag (two bytes, low byte first) as binary
                 case 0x1B: // set a tag as a string, ended by a 0
                     int setTag = data[1] | (data[2] << 8);
-                    byte[] value = new byte[data.Length - 3 - (data[0] == 0x1B ? 1 : 0)];
-                    Array.Copy(data, 3, value, 0, value.Length);
-                    mEmvTags[setTag] = value;
+                    mEmvTags[setTag] = ChipCard.Slice(data, 3, data.Length - 3 - (data[0] == 0x1B ? 1 : 0));
                     if (data[0] == 0x1B)
                     {
                         mEmvStringTags.Add(setTag);

@@ -64,12 +64,17 @@ namespace PinpadStub
 
         private string[] MsCard()
         {
-            string[] tracks = mMsTracks;
-            if (tracks == null)
+            return Held(mMsTracks);
+        }
+
+        /// <summary>What the person's card or barcode left; no data when there is none.</summary>
+        private static T Held<T>(T value) where T : class
+        {
+            if (value == null)
             {
                 throw new DeviceError(ERROR_NO_DATA);
             }
-            return tracks;
+            return value;
         }
 
         /// <summary>Writes tracks 1 and 2 as the mask bits 01 and 02 pick them, each after its number when bit 80 is set.</summary>

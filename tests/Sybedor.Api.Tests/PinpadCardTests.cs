@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Concurrent;
 using System.Text;
-using System.Threading;
 using PinpadStub;
 using Sybedor.Api.Card;
 using Sybedor.Api.Pinpad;
@@ -9,6 +8,7 @@ using Sybedor.Api.SmartCard;
 using Sybedor.Api.Util;
 using Xunit;
 using static Sybedor.Api.Tests.CryptoTests;
+using P = Sybedor.Api.Pinpad.Pinpad;
 
 namespace Sybedor.Api.Tests
 {
@@ -28,7 +28,7 @@ namespace Sybedor.Api.Tests
         }
 
         /// <summary>Records the events the listeners get, in order.</summary>
-        private class Events : Pinpad.Pinpad.SmartCardListener, Pinpad.Pinpad.MagstripeListener, Pinpad.Pinpad.BarcodeListener
+        private class Events : P.SmartCardListener, P.MagstripeListener, P.BarcodeListener
         {
             public readonly BlockingCollection<string> Got = new BlockingCollection<string>();
             public void OnSmartCardInserted() { Got.Add("inserted"); }
@@ -42,9 +42,11 @@ namespace Sybedor.Api.Tests
                 return Got.TryTake(out e, 5000) ? e : "none";
             }
 
-            public static Events On(Pinpad.Pinpad pinpad, int mask)
+            /// <summary>Connects a pinpad over the stand-in with these events enabled and told to a new Events.</summary>
+            public static Events Connect(int mask, out P pinpad, out PinpadDevice device)
             {
                 Events events = new Events();
+                pinpad = PinpadTests.Connect(out device);
                 pinpad.SetSmartCardListener(events);
                 pinpad.SetMagstripeListener(events);
                 pinpad.SetBarcodeListener(events);
@@ -56,31 +58,31 @@ namespace Sybedor.Api.Tests
         [Fact]
         public void SmartCardPowersOnWithItsAnswerToResetAndIsTrackedInAndOut()
         {
+            P pinpad;
             PinpadDevice device;
-            Pinpad.Pinpad pinpad = PinpadTests.Connect(out device);
-            Events events = Events.On(pinpad, Pinpad.Pinpad.ENABLE_SMART_CARD);
+            Events events = Events.Connect(P.ENABLE_SMART_CARD, out pinpad, out device);
             device.InsertSmartCard();
             Assert.Equal("inserted", events.Next());
-            pinpad.ScInit(Pinpad.Pinpad.SC_SLOT_MAIN, Pinpad.Pinpad.SC_VOLTAGE_5, Pinpad.Pinpad.SC_PROTOCOL_T1);
-            pinpad.ScCheckCard(Pinpad.Pinpad.SC_SLOT_MAIN);
-            AnswerToReset atr = new AnswerToReset(pinpad.ScCardPowerOn(Pinpad.Pinpad.SC_SLOT_MAIN));
+            pinpad.ScInit(P.SC_SLOT_MAIN, P.SC_VOLTAGE_5, P.SC_PROTOCOL_T1);
+            pinpad.ScCheckCard(P.SC_SLOT_MAIN);
+            AnswerToReset atr = new AnswerToReset(pinpad.ScCardPowerOn(P.SC_SLOT_MAIN));
             Assert.Equal(AnswerToReset.PROTOCOL_T1, atr.GetProtocol());
             Assert.Equal(Hex("3B800181"), atr.GetData());
-            pinpad.ScCardPowerOff(Pinpad.Pinpad.SC_SLOT_MAIN);
-            pinpad.ScShutdown(Pinpad.Pinpad.SC_SLOT_MAIN);
+            pinpad.ScCardPowerOff(P.SC_SLOT_MAIN);
+            pinpad.ScShutdown(P.SC_SLOT_MAIN);
             device.RemoveSmartCard();
             Assert.Equal("removed", events.Next());
-            PinpadException e = Assert.Throws<PinpadException>(() => pinpad.ScCheckCard(Pinpad.Pinpad.SC_SLOT_MAIN));
-            Assert.Equal(Pinpad.Pinpad.ERROR_SCR, e.ErrorCode);
+            PinpadException e = Assert.Throws<PinpadException>(() => pinpad.ScCheckCard(P.SC_SLOT_MAIN));
+            Assert.Equal(P.ERROR_SCR, e.ErrorCode);
             pinpad.Dispose();
         }
 
         [Fact]
         public void MagneticCardIsReadMaskedNamedAndEncrypted()
         {
+            P pinpad;
             PinpadDevice device;
-            Pinpad.Pinpad pinpad = PinpadTests.Connect(out device);
-            Events events = Events.On(pinpad, Pinpad.Pinpad.ENABLE_MAGNETIC_CARD);
+            Events events = Events.Connect(P.ENABLE_MAGNETIC_CARD, out pinpad, out device);
             pinpad.MsStart();
             device.SwipeCard(Track1, Track2);
             Assert.Equal("swiped", events.Next());
@@ -90,7 +92,7 @@ namespace Sybedor.Api.Tests
             Assert.Equal(29, masked.GetExpiryYear());
             Assert.Equal(12, masked.GetExpiryMonth());
             Assert.Equal(Encoding.ASCII.GetBytes("\x01\x02\x03\x04\x01" + Track1 + "\x02" + Track2), Decrypt(pinpad.MsGetCardData3DESCBC(0x12, 0x01020304)));
-            Assert.Equal(Encoding.ASCII.GetBytes("\0\0\0\x07" + Track2), Decrypt(pinpad.MsGetCardData3DESCBC(Pinpad.Pinpad.TRACK_2, 0x12, 7)));
+            Assert.Equal(Encoding.ASCII.GetBytes("\0\0\0\x07" + Track2), Decrypt(pinpad.MsGetCardData3DESCBC(P.TRACK_2, 0x12, 7)));
             Assert.Equal(Encoding.ASCII.GetBytes(Track1 + Track2), Decrypt(pinpad.MsGetCardData3DESCBC(false, 0x12)));
             pinpad.MsPull();
             Assert.Equal("swiped", events.Next());
@@ -98,7 +100,7 @@ namespace Sybedor.Api.Tests
             device.SwipeCard("%B5500000000000004^ROE/JANE^2601?", ";5500000000000004=2601?");
             Assert.Equal("DOE/JOHN", pinpad.MsGetCardholder());
             pinpad.MsStart();
-            Assert.Equal(Pinpad.Pinpad.ERROR_NO_DATA, Assert.Throws<PinpadException>(() => pinpad.MsGetCardholder()).ErrorCode);
+            Assert.Equal(P.ERROR_NO_DATA, Assert.Throws<PinpadException>(() => pinpad.MsGetCardholder()).ErrorCode);
             pinpad.Dispose();
         }
 
@@ -106,7 +108,7 @@ namespace Sybedor.Api.Tests
         public void MaskedCardDataChecksHowManyDigitsStayUnmasked()
         {
             PinpadDevice device;
-            Pinpad.Pinpad pinpad = PinpadTests.Connect(out device);
+            P pinpad = PinpadTests.Connect(out device);
             Assert.Throws<ArgumentException>(() => pinpad.MsGetMaskedCardData(-1, 4, 4));
             Assert.Throws<ArgumentException>(() => pinpad.MsGetMaskedCardData(7, 4, 4));
             Assert.Throws<ArgumentException>(() => pinpad.MsGetMaskedCardData(6, 5, 4));
@@ -121,9 +123,9 @@ namespace Sybedor.Api.Tests
         [Fact]
         public void BarcodeIsScannedAndParsed()
         {
+            P pinpad;
             PinpadDevice device;
-            Pinpad.Pinpad pinpad = PinpadTests.Connect(out device);
-            Events events = Events.On(pinpad, Pinpad.Pinpad.ENABLE_BARCODE);
+            Events events = Events.Connect(P.ENABLE_BARCODE, out pinpad, out device);
             pinpad.BarStart();
             device.ScanBarcode("EAN13", "4006381333931");
             Assert.Equal("scanned", events.Next());
@@ -143,16 +145,16 @@ namespace Sybedor.Api.Tests
         [Fact]
         public void EventsReachTheListenersOnlyWhenEnabled()
         {
+            P pinpad;
             PinpadDevice device;
-            Pinpad.Pinpad pinpad = PinpadTests.Connect(out device);
-            Events events = Events.On(pinpad, 0);
+            Events events = Events.Connect(0, out pinpad, out device);
             pinpad.MsStart();
             pinpad.BarStart();
             device.InsertSmartCard();
             device.SwipeCard(Track1, Track2);
             device.ScanBarcode("QRCODE", "first");
             Assert.Equal("DOE/JOHN", pinpad.MsGetCardholder());
-            pinpad.SysEnableEvents(Pinpad.Pinpad.ENABLE_SMART_CARD_REMOVE | Pinpad.Pinpad.ENABLE_MAGNETIC_CARD | Pinpad.Pinpad.ENABLE_BARCODE);
+            pinpad.SysEnableEvents(P.ENABLE_SMART_CARD_REMOVE | P.ENABLE_MAGNETIC_CARD | P.ENABLE_BARCODE);
             device.RemoveSmartCard();
             Assert.Equal("removed", events.Next());
             device.InsertSmartCard();

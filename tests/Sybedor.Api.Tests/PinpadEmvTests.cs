@@ -99,6 +99,8 @@ namespace Sybedor.Api.Tests
             Assert.Equal(S.EMV_TAG_NOT_FOUND, pinpad.EmvGetLastStatus());
             pinpad.EmvSetAuthenticationResult(P.EMV_AUTH_RESULT_SUCCESS);
             Assert.Equal(S.EMV_NO_CURRENT_METHOD, pinpad.EmvGetLastStatus());
+            pinpad.EmvSetBypassMode(P.EMV_BYPASS_CURRENT_METHOD_MODE);
+            Assert.Equal(S.EMV_NO_CURRENT_METHOD, pinpad.EmvGetLastStatus());
             pinpad.EmvScriptProcessing(0x71);
             Assert.Equal(S.EMV_NO_SCRIPT_LOADED, pinpad.EmvGetLastStatus());
             pinpad.EmvLoadPublicKey(0x03, 0x92, 1, 1, new byte[128], Hex("02"));

@@ -19,8 +19,8 @@ namespace PinpadStub
     public partial class PinpadDevice
     {
         private const int DUKPT_KEY = 0x18;
-        private static readonly byte[] DUKPT_BDK = Hex("0123456789ABCDEFFEDCBA9876543210");
-        private static readonly byte[] DUKPT_INITIAL_KSN = Hex("FFFF9876543210E00000");
+        private static readonly byte[] DUKPT_BDK = ChipCard.Hex("0123456789ABCDEFFEDCBA9876543210");
+        private static readonly byte[] DUKPT_INITIAL_KSN = ChipCard.Hex("FFFF9876543210E00000");
 
         private Dictionary<int, byte[][]> mCaKeys = new Dictionary<int, byte[][]>(); // id: RID index, exponent, modulus
         private Dictionary<int, byte[][]> mSavedCaKeys = new Dictionary<int, byte[][]>();

@@ -19,7 +19,7 @@ namespace PinpadStub
     public partial class PinpadDevice
     {
         private const int FACTORY_KEK_SLOT = 0x01;
-        private static readonly byte[] FACTORY_KEK = Hex("404142434445464748494A4B4C4D4E4F");
+        private static readonly byte[] FACTORY_KEK = ChipCard.Hex("404142434445464748494A4B4C4D4E4F");
         private const int MAC_MODE_1 = 1;
         private const int MAC_MODE_3 = 3;
 
@@ -155,16 +155,6 @@ namespace PinpadStub
                 mac = Crypto.EncryptDES(mac, left);
             }
             return mode == MAC_MODE_3 ? Crypto.EncryptDES(Crypto.DecryptDES(mac, right), left) : mac;
-        }
-
-        private static byte[] Hex(string s)
-        {
-            byte[] b = new byte[s.Length / 2];
-            for (int i = 0; i < b.Length; i++)
-            {
-                b[i] = Convert.ToByte(s.Substring(i * 2, 2), 16);
-            }
-            return b;
         }
     }
 }

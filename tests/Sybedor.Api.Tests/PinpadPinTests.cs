@@ -25,6 +25,7 @@ namespace Sybedor.Api.Tests
             PinpadDevice device;
             Pinpad.Pinpad pinpad = PinpadTests.Connect(out device);
             PinpadDisplayTests.Recordings(device);
+            device.InsertSmartCard();
             device.EnterPin("1234");
             pinpad.UiEnterPin(0, 0, 5, '*', "Enter PIN");
             Assert.Equal(0x9000, pinpad.UiVerifyPINOffline(false));

@@ -76,13 +76,14 @@ namespace PinpadStub
                     mScPowered = false;
                     mScProtocol = 0;
                     return new byte[0];
-                case 0x07: // an APDU encrypted under DataKey; the card's answer goes back encrypted the same way
+                case 0x07: // an APDU encrypted under the DUKPT data key of the KSN DukptGenerateKeyOnline just gave; the card's answer goes back encrypted the same way
                     CheckSmartCard(data[1]);
                     if (!mScPowered)
                     {
                         throw new DeviceError(ERROR_SCR);
                     }
-                    return EncryptWithDataKey(mScCard.Transmit(DecryptWithDataKey(ChipCard.Slice(data, 2, data.Length - 2))));
+                    byte[] key = DukptKey(Crypto.CalculateDataKey);
+                    return EncryptWithKey(key, mScCard.Transmit(DecryptWithKey(key, ChipCard.Slice(data, 2, data.Length - 2))));
                 default:
                     throw new DeviceError(ERROR_INVALID_COMMAND);
             }
@@ -99,19 +100,24 @@ namespace PinpadStub
 
         private static byte[] EncryptWithDataKey(byte[] plain)
         {
+            return EncryptWithKey(DataKey, plain);
+        }
+
+        private static byte[] EncryptWithKey(byte[] key, byte[] plain)
+        {
             byte[] padded = new byte[(plain.Length / 8 + 1) * 8];
             plain.CopyTo(padded, 0);
             padded[plain.Length] = 0x80;
-            return Crypto.Encrypt3DESCBC(DataKey, padded);
+            return Crypto.Encrypt3DESCBC(key, padded);
         }
 
-        private static byte[] DecryptWithDataKey(byte[] cipher)
+        private static byte[] DecryptWithKey(byte[] key, byte[] cipher)
         {
             if (cipher.Length == 0 || cipher.Length % 8 != 0)
             {
                 throw new DeviceError(ERROR_INVALID_LENGTH);
             }
-            byte[] plain = Crypto.Decrypt3DESCBC(DataKey, cipher);
+            byte[] plain = Crypto.Decrypt3DESCBC(key, cipher);
             int length = Array.LastIndexOf(plain, (byte)0x80);
             if (length < 0)
             {

@@ -20,9 +20,9 @@ namespace Sybedor.Api.Tests
         // The stand-in's documented data key: 3DES CBC, zero vector, ISO 9797-1 method 2 padding.
         internal static readonly byte[] DataKey = Hex("0123456789ABCDEFFEDCBA9876543210");
 
-        internal static byte[] Decrypt(byte[] cipher)
+        internal static byte[] Decrypt(byte[] cipher, byte[] key = null)
         {
-            byte[] plain = Crypto.Decrypt3DESCBC(DataKey, cipher);
+            byte[] plain = Crypto.Decrypt3DESCBC(key ?? DataKey, cipher);
             Array.Resize(ref plain, Array.LastIndexOf(plain, (byte)0x80));
             return plain;
         }
@@ -68,6 +68,12 @@ namespace Sybedor.Api.Tests
             AnswerToReset atr = new AnswerToReset(pinpad.ScCardPowerOn(P.SC_SLOT_MAIN));
             Assert.Equal(AnswerToReset.PROTOCOL_T1, atr.GetProtocol());
             Assert.Equal(Hex("3B800181"), atr.GetData());
+            // the APDU goes encrypted under the DUKPT data key of the next KSN; the answer comes back under it, then the KSN
+            byte[] ksn = Hex("FFFF9876543210E00001");
+            byte[] key = Crypto.CalculateDataKey(ksn, Crypto.CalculateIPEK(Hex("0123456789ABCDEFFEDCBA9876543210"), Hex("FFFF9876543210E00000")));
+            byte[] res = pinpad.ScEncryptedCAPDU(P.SC_SLOT_MAIN, P.ALG_APDU_DUKPT, P.KEY_DUKPT, Crypto.Encrypt3DESCBC(key, Hex("00A4040007A0000000031010 80000000")));
+            Assert.Equal(ksn, res.AsSpan(res.Length - 10).ToArray());
+            Assert.Equal(0x9000, new ResponseAPDU(Decrypt(res.AsSpan(0, res.Length - 10).ToArray(), key)).GetSW());
             pinpad.ScCardPowerOff(P.SC_SLOT_MAIN);
             pinpad.ScShutdown(P.SC_SLOT_MAIN);
             device.RemoveSmartCard();

@@ -5,7 +5,7 @@
 // of its tag DF01 (0 when it has none). 02 answers the versions in BER-TLV: C1 contactless
 // configuration, C2 contact configuration, C3 contactless CAPK, C4 contact CAPK (each only once
 // loaded) and C5 the kernel version.
-// 61 initialises, 62 deinitialises. 03 (interfaces, timeout in seconds, start tags) needs the
+// 61 initialises, 62 deinitialises. 03 (interfaces, not looked at; timeout in seconds; start tags) needs the
 // initialisation and then runs by itself as if a contactless card were presented: UI events (0x82:
 // present card, processing, card read), then an online authorisation event (0x81) with the card's
 // tags followed by the start tags (amount 9F02). 04 hands over the online result (TLV), 05 cancels.

@@ -3,6 +3,7 @@
 // and BarStop, and hands it out as the scan engine does: its one-letter code of the type, then the data.
 using System;
 using System.Text;
+using static Sybedor.Api.Pinpad.Pinpad;
 
 namespace PinpadStub
 {

@@ -13,6 +13,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Numerics;
 using Sybedor.Api.Util;
+using static Sybedor.Api.Pinpad.Pinpad;
 
 namespace PinpadStub
 {

@@ -13,6 +13,7 @@ using System.Collections.Generic;
 using System.Security.Cryptography;
 using DES = Sybedor.Api.Util.DES;
 using Sybedor.Api.Util;
+using static Sybedor.Api.Pinpad.Pinpad;
 
 namespace PinpadStub
 {
@@ -20,8 +21,6 @@ namespace PinpadStub
     {
         private const int FACTORY_KEK_SLOT = 0x01;
         private static readonly byte[] FACTORY_KEK = ChipCard.Hex("404142434445464748494A4B4C4D4E4F");
-        private const int MAC_MODE_1 = 1;
-        private const int MAC_MODE_3 = 3;
 
         private class Key
         {

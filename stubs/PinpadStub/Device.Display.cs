@@ -6,6 +6,7 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
+using static Sybedor.Api.Pinpad.Pinpad;
 
 namespace PinpadStub
 {
@@ -20,13 +21,6 @@ namespace PinpadStub
         private readonly Dictionary<int, Image> mImages = new Dictionary<int, Image>();
         private Image mLoading;
         private int mLoadingId;
-
-        private const int COLOR_WHITE = 0;
-        private const int COLOR_BLACK = 1;
-        private const int COLOR_INVERTED = 2;
-        private const int IMAGE_FORMAT_MONO_VERTICAL = 0x00;
-        private const int IMAGE_FORMAT_COLOR_565 = 0x04;
-        private const int IMAGE_FORMAT_FILE = 0x06;
 
         /// <summary>A logo or a loaded image: its place, size, format and pixel data as the host sent them.</summary>
         private class Image

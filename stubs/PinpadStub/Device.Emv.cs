@@ -8,6 +8,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Text;
 using Sybedor.Api.Util;
+using static Sybedor.Api.Pinpad.Pinpad;
 
 namespace PinpadStub
 {

@@ -23,15 +23,13 @@ using System.Text;
 using System.Threading;
 using Sybedor.Api.Tlv;
 using Sybedor.Api.Util;
+using static Sybedor.Api.Pinpad.Pinpad;
 
 namespace PinpadStub
 {
     public partial class PinpadDevice
     {
         private const int EMV2_KERNEL_VERSION = 0x0100;
-        private const int EMV2_RESULT_ABORTED = 0xFFFF;
-        private const int EMV2_RESULT_APPROVED = 0x0800;
-        private const int EMV2_RESULT_DECLINED = 0x0400;
         private const string EMV2_TRACK2 = ";4761739001010010=25122011143804400000?";
         private static readonly byte[] EMV2_CARD = {
             0x5A, 0x08, 0x47, 0x61, 0x73, 0x90, 0x01, 0x01, 0x00, 0x10,

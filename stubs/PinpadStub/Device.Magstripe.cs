@@ -4,6 +4,7 @@
 using System;
 using System.IO;
 using System.Text;
+using static Sybedor.Api.Pinpad.Pinpad;
 
 namespace PinpadStub
 {

@@ -6,6 +6,7 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
+using static Sybedor.Api.Pinpad.Pinpad;
 
 namespace PinpadStub
 {

@@ -5,6 +5,7 @@
 // is such a packet with 0x80 in byte 0 and the card's channel in byte 1. The cards are in Rf*.cs.
 using System;
 using System.Collections.Generic;
+using static Sybedor.Api.Pinpad.Pinpad;
 
 namespace PinpadStub
 {

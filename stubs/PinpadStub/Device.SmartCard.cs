@@ -6,12 +6,12 @@ using System.Collections.Generic;
 using System.Text;
 using Sybedor.Api.Tlv;
 using Sybedor.Api.Util;
+using static Sybedor.Api.Pinpad.Pinpad;
 
 namespace PinpadStub
 {
     public partial class PinpadDevice
     {
-        public const int ERROR_SCR = 23;
 
         /// <summary>
         /// The one documented 3DES key of the stand-in, 0123456789ABCDEF FEDCBA9876543210, whatever key

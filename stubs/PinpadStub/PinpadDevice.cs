@@ -8,32 +8,13 @@ using System.IO;
 using System.Text;
 using System.Threading;
 using Sybedor.Api.IO;
+using static Sybedor.Api.Pinpad.Pinpad;
 
 namespace PinpadStub
 {
     public partial class PinpadDevice
     {
         public const int MAX_PACKET_SIZE = 2056;
-
-        public const int ERROR_NONE = 0;
-        public const int ERROR_GENERAL = 1;
-        public const int ERROR_INVALID_COMMAND = 2;
-        public const int ERROR_INVALID_PARAM = 3;
-        public const int ERROR_INVALID_VALUE = 5;
-        public const int ERROR_INVALID_LENGTH = 6;
-        public const int ERROR_NOT_PERMIT = 7;
-        public const int ERROR_NO_DATA = 8;
-        public const int ERROR_TIMEOUT = 9;
-        public const int ERROR_INVALID_KEY_NUMBER = 10;
-        public const int ERROR_NOT_SUPPORT = 13;
-        public const int ERROR_FLASH = 15;
-        public const int ERROR_CANCEL = 18;
-        public const int ERROR_INVALID_SIGNATURE = 19;
-        public const int ERROR_INVALID_KEY = 25;
-        public const int ERROR_NO_PIN_DATA = 26;
-        public const int ERROR_INVALID_REMINDER = 27;
-        public const int ERROR_NOT_INIT = 28;
-        public const int ERROR_INVALID_PAN = 42;
 
         public const int EVENT_BARCODE = 0x05;
         public const int EVENT_MAGNETIC_CARD = 0x06;

@@ -67,5 +67,21 @@ namespace Sybedor.Api.Tests
             Assert.Equal(Pinpad.Pinpad.ERROR_NO_PIN_DATA, failed.ErrorCode);
             pinpad.Dispose();
         }
+
+        [Fact]
+        public void AsyncPinEntryWithEqualMinAndMaxTakesExactlyThatManyDigits()
+        {
+            PinpadDevice device;
+            Pinpad.Pinpad pinpad = PinpadTests.Connect(out device);
+            PinpadDisplayTests.Recordings(device);
+            device.InsertSmartCard();
+            Completed done = new Completed();
+            pinpad.UiEnterPinAsync(0, 0, 30, '*', 4, 4, "Votre code", done);
+            device.EnterPin("1234567");
+            Assert.True(done.Event.WaitOne(5000));
+            Assert.Equal(0, done.ErrorCode);
+            Assert.Equal(0x9000, pinpad.UiVerifyPINOffline(false));
+            pinpad.Dispose();
+        }
     }
 }

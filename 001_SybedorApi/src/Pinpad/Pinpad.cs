@@ -1584,7 +1584,7 @@ namespace Sybedor.Api.Pinpad
                 throw new ArgumentNullException("The parameter 'l' is null");
             }
             MemoryStream s = new MemoryStream();
-            if (minPin > 1 && maxPin > minPin)
+            if (minPin >= 1 && maxPin >= minPin)
             {
                 s.WriteByte(0x26);
             }

@@ -4,9 +4,10 @@ using Xunit;
 
 namespace Sybedor.Api.Tests
 {
+    [Collection("Log")]
     public class LogTests
     {
-        private class Collector : ILogger
+        internal class Collector : ILogger
         {
             public readonly List<string> Lines = new List<string>();
 

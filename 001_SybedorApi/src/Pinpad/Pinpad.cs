@@ -6,6 +6,7 @@ using System.IO;
 using System.Text;
 using System.Threading;
 using Sybedor.Api.RFID;
+using Sybedor.Api.Util;
 
 namespace Sybedor.Api.Pinpad
 {
@@ -595,6 +596,10 @@ namespace Sybedor.Api.Pinpad
                 lrc ^= (buf[i] & 0xFF);
             }
             buf[pos] = (byte)(lrc & 0xFF);
+            if (sDebug)
+            {
+                Log.LogD("Pinpad::WritePacket: ", buf);
+            }
             Write(buf);
         }
 
@@ -674,6 +679,10 @@ namespace Sybedor.Api.Pinpad
                     }
                     if (crc == (packetBuffer[expectedLen - 1] & 0xFF))
                     {
+                        if (sDebug)
+                        {
+                            Log.LogD("Pinpad::Receive: ", packetBuffer, 0, expectedLen);
+                        }
                         int request = packetBuffer[1] & 0xFF;
                         if (request != 0)
                         {

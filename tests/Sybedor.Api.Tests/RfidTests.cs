@@ -76,6 +76,16 @@ namespace Sybedor.Api.Tests
         }
 
         [Fact]
+        public void UltralightCAuthenticationSelectsTheCardSoAReadAfterARefusalSucceeds()
+        {
+            ISO14443Card card = Detect<ISO14443Card>("ultralightc");
+            card.Write16(0x2A, Bytes(16, 8)); // AUTH0: from page 8 on, reading too (AUTH1 bit 0 is 0)
+            Assert.Throws<RFIDException>(() => card.Read16(8));
+            card.ulcAuthenticate(Encoding.ASCII.GetBytes("BREAKMEIFYOUCAN!"));
+            Assert.Equal(16, card.Read16(8).Length);
+        }
+
+        [Fact]
         public void Iso15693TagIsDetectedWithItsSystemInformationAndWritten()
         {
             ISO15693Card card = Detect<ISO15693Card>("iso15693");

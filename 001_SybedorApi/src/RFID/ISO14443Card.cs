@@ -304,6 +304,7 @@ namespace Sybedor.Api.RFID
 
         public void ulcAuthenticate(byte[] key)
         {
+            SelectCard();
             byte[] iv = new byte[8];
             byte[] req = new byte[32]; int offs = 0;
 
@@ -330,7 +331,15 @@ namespace Sybedor.Api.RFID
             Array.Clear(iv, 0, iv.Length);
             byte[] tmp = encryptCBC3DES(key, iv, req, 1, 16);
             Array.Copy(tmp, 0, req, 1, tmp.Length);
-            mModule.TransmitCard(channel, req, offs);
+            try
+            {
+                mModule.TransmitCard(channel, req, offs);
+            }
+            catch (RFIDException)
+            {
+                mSelectNeeded = true;
+                throw;
+            }
         }
 
         private byte[] Transieve(byte[] input)

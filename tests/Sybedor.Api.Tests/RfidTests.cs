@@ -108,9 +108,17 @@ namespace Sybedor.Api.Tests
             // refused, then unanswered with the option flag: the read-back finds the old data
             RFIDException e = Assert.Throws<RFIDException>(() => card.Write(3, Bytes(4, 1)));
             Assert.Equal(-20, e.ErrorCode);
-            // the option flag stays: unanswered, but the read-back finds the data written
-            card.Write(4, Bytes(4, 5));
-            Assert.Equal(Bytes(4, 5), card.Read(4, 1));
+        }
+
+        [Fact]
+        public void Iso15693WriteWithTheOptionFlagCountsEachBlockThatReadsBackRight()
+        {
+            ISO15693Card card = Detect<ISO15693Card>("iso15693");
+            card.LockBlock(3);
+            Assert.Throws<RFIDException>(() => card.Write(3, Bytes(4, 1)));
+            // the option flag stays: each block goes unanswered, and the read-back finds it written
+            Assert.Equal(2, card.Write(12, Bytes(8, 5)));
+            Assert.Equal(Bytes(4, 9), card.Read(13, 1));
         }
 
         [Fact]

@@ -173,8 +173,10 @@ namespace Sybedor.Api.RFID
                             }
                         }
                     }
-
-                    break;
+                    else
+                    {
+                        break;
+                    }
                 }
 
                 d += curBlocks*blockSize;

@@ -39,6 +39,14 @@ namespace Sybedor.Api.Tests
         }
 
         [Fact]
+        public void Code93KeepsItsSymbologyIdentifier()
+        {
+            Barcode code93 = Parse("]G0CODE93");
+            Assert.Equal(Barcode.BARCODE_CODE93, code93.Type);
+            Assert.Equal("]G0", code93.ISO15424);
+        }
+
+        [Fact]
         public void FinancialCardParsesTrackOneAndTrackTwo()
         {
             FinancialCard one = new FinancialCard("%B4111111111111111^DOE/JOHN ^2912101?");

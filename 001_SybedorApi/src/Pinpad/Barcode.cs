@@ -156,7 +156,7 @@ namespace Sybedor.Api.Pinpad
                 case BARCODE_CODE25_NI2OF5: return "]S0";
                 case BARCODE_CODE25_I2OF5: return "]I0";
                 case BARCODE_CODE39: return "]A0";
-                case BARCODE_CODE93: return "]X0";
+                case BARCODE_CODE93: return "]G0";
                 case BARCODE_CODE128: return "]C0";
                 case BARCODE_CODE11: return "]H0";
                 case BARCODE_CPCBINARY: return "]X0";

@@ -68,8 +68,12 @@ namespace PinpadStub
                 switch (command)
                 {
                     case 0x20: // read single block
-                        byte[] block = new byte[5];
-                        Array.Copy(mBlocks, Block(frame[p], false) * 4, block, 1, 4);
+                    case 0x23: // read multiple blocks: first block, count - 1
+                        byte[] block = new byte[1 + 4 * (command == 0x23 ? frame[p + 1] + 1 : 1)];
+                        for (int i = 1; i < block.Length; i += 4)
+                        {
+                            Array.Copy(mBlocks, Block(frame[p] + i / 4, false) * 4, block, i, 4);
+                        }
                         return block;
                     case 0x21: // write single block
                         Array.Copy(frame, p + 1, mBlocks, Block(frame[p], true) * 4, 4);

@@ -122,6 +122,15 @@ namespace Sybedor.Api.Tests
         }
 
         [Fact]
+        public void Iso15693ReadReturnsEveryBlockAsked()
+        {
+            ISO15693Card card = Detect<ISO15693Card>("iso15693");
+            byte[] text = Encoding.ASCII.GetBytes("iso15693 x12");
+            Assert.Equal(3, card.Write(6, text));
+            Assert.Equal(text, card.Read(6, 3));
+        }
+
+        [Fact]
         public void FeliCaCardIsDetectedAndWritten()
         {
             FeliCaCard card = Detect<FeliCaCard>("felica");

@@ -96,11 +96,12 @@ namespace Sybedor.Api.RFID
             var i = 0;
 
             request[i++] = ISO15_LOCK_BLOCK; // flags
-            request[i++] = ISO15_READ_BLOCK; // command
+            request[i++] = ISO15_READ; // command
 
             System.Array.Copy(uid, 0, request, i, uid.Length);
             i += uid.Length;
             request[i++] = (byte) startBlock;
+            request[i++] = (byte) (blocks - 1);
 
             var res = mModule.TransmitCard(channel, request, i);
             CheckResponseLength(res, 1);

@@ -142,6 +142,14 @@ namespace Sybedor.Api.Tests
         }
 
         [Fact]
+        public void FeliCaPollGivesTheIdmThenThePmm()
+        {
+            FeliCaCard card = Detect<FeliCaCard>("felica");
+            card.Poll();
+            Assert.Equal(CryptoTests.Hex("012E3C4D5E6F708100F1000000014300"), card.uuid);
+        }
+
+        [Fact]
         public void SmartTagWritesReadsBackAndClears()
         {
             FeliCaCard card = Detect<FeliCaCard>("felica");

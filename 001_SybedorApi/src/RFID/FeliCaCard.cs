@@ -34,9 +34,9 @@ namespace Sybedor.Api.RFID
         public const int FELICA_SMARTTAG_DRAW_KEEP_BACKGROUND = 2;
         public const int FELICA_SMARTTAG_DRAW_USE_LAYOUT = 3;
         /// <summary>
-        /// Filled by Poll with the reply bytes after the first two, and stays null until a poll
-        /// gets a reply of at least 2 bytes; TransmitRawCommand addresses the card with uid, not
-        /// with this field.
+        /// Filled by Poll with the reply bytes after the response code: the IDm, then the PMm. It
+        /// stays null until a poll gets a reply of at least 2 bytes; TransmitRawCommand addresses
+        /// the card with uid, not with this field.
         /// </summary>
         public byte[] uuid;
 
@@ -89,8 +89,8 @@ namespace Sybedor.Api.RFID
             // A reply shorter than 2 bytes leaves uuid as it was.
             if (outCmd.Length >= 2)
             {
-                this.uuid = new byte[outCmd.Length - 2];
-                Array.Copy(outCmd, 2, this.uuid, 0, this.uuid.Length);
+                this.uuid = new byte[outCmd.Length - 1];
+                Array.Copy(outCmd, 1, this.uuid, 0, this.uuid.Length);
             }
         }
 

@@ -67,9 +67,8 @@ namespace PinpadStub
             {
                 switch (command)
                 {
-                    case 0x20: // read single block
                     case 0x23: // read multiple blocks: first block, count - 1
-                        byte[] block = new byte[1 + 4 * (command == 0x23 ? frame[p + 1] + 1 : 1)];
+                        byte[] block = new byte[1 + 4 * (frame[p + 1] + 1)];
                         for (int i = 1; i < block.Length; i += 4)
                         {
                             Array.Copy(mBlocks, Block(frame[p] + i / 4, false) * 4, block, i, 4);

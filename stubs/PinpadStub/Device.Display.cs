@@ -49,12 +49,10 @@ namespace PinpadStub
                         }
                     }
                     return ShowScreen();
-                case 0x0C: // contrast (one byte) or put pixel (x, y, colour): told apart by length
-                    if (data.Length == 2)
-                    {
-                        Record("contrast " + data[1]);
-                        return new byte[0];
-                    }
+                case 0x0C: // contrast
+                    Record("contrast " + data[1]);
+                    return new byte[0];
+                case 0x0D: // put pixel: x, y, colour
                     SetPixel(data[1], data[2], data[3]);
                     return ShowScreen();
                 case 0x0E: // display image: x, y, width, height, column bytes of 8 rows each

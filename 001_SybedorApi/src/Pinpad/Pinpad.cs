@@ -1811,7 +1811,7 @@ namespace Sybedor.Api.Pinpad
         public void UiPutPixel(int x, int y, int color)
         {
             MemoryStream s = new MemoryStream();
-            s.WriteByte(0x0C);
+            s.WriteByte(0x0D);
             s.WriteByte((byte)x);
             s.WriteByte((byte)y);
             s.WriteByte((byte)color);

@@ -20,7 +20,6 @@ namespace TouchChipStub
         private const int PT_OK = 0;
         private const int PT_ERR_UNKNOWN_CMD = 1;
         private const int PT_ERR_BAD_CMD_LENGTH = 2;
-        private const int PT_NO_DATA = 5;
         private const int PT_ERR_BAD_PARAMETER = 10;
         private const int PT_ERR_BUFFER_TOO_BIG = 14;
         private const int PT_ERR_NO_MEM_FOR_DATA = 15;
@@ -112,7 +111,6 @@ namespace TouchChipStub
                     {
                         if (mSlots[i] != null) used.Add(i.ToString());
                     }
-                    if (used.Count == 0) throw new ModuleError(PT_NO_DATA);
                     return Text(string.Join(",", used.ToArray()));
                 case 0xA6: // capture image: size, format, compression; answers the record size
                     mImage = BuildImage(Features(PlacedFinger()), c[1], c[2], c[3]);

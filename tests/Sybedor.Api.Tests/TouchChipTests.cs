@@ -49,6 +49,7 @@ namespace Sybedor.Api.Tests
             Assert.Throws<TouchChipException>(() => chip.CheckIdentity());
 
             chip.WipeIdentity();
+            Assert.Empty(chip.ListSlots());
             module.PlaceFinger("Alice");
             Assert.Throws<TouchChipException>(() => chip.CheckIdentity());
             Assert.StartsWith("TouchChip module stand-in", chip.GetLibraryInformation());

@@ -111,13 +111,13 @@ namespace Sybedor.Api.Biometric {
         }
 	    /// <summary>
 	    /// Expects the payload to be decimal numbers separated by commas, so "1,4,7" gives {1, 4,
-	    /// 7}.
+	    /// 7}, and an empty payload gives an empty array.
 	    /// </summary>
 	    public int []ListSlots() {	
             MemoryStream os = new MemoryStream();
             os.WriteByte((byte) 0xA4);
             byte[] response = Transmit(os.ToArray());
-            String []slots = ParseResponseAsString(response).Split(',');
+            String []slots = ParseResponseAsString(response).Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
             int []result = new int[slots.Length];
             for (int i = 0; i < slots.Length; i++) {
                 result[i] = Int32.Parse(slots[i]);

@@ -100,8 +100,7 @@ namespace PinpadStub
             }
 
             /// <summary>
-            /// The Smart Tag's blocks are its status block and then the answer of its last 0xC0; a read
-            /// with an empty block list gives them all.
+            /// The Smart Tag's blocks are its status block and then the answer of its last 0xC0.
             /// </summary>
             private byte[] Read(int service, int[] list)
             {
@@ -111,10 +110,6 @@ namespace PinpadStub
                     memory = new byte[mStatus.Length + mAnswer.Length];
                     mStatus.CopyTo(memory, 0);
                     mAnswer.CopyTo(memory, mStatus.Length);
-                    if (list.Length == 0)
-                    {
-                        return memory;
-                    }
                 }
                 byte[] data = new byte[16 * list.Length];
                 for (int i = 0; i < list.Length; i++)

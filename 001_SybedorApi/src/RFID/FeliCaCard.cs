@@ -302,16 +302,16 @@ namespace Sybedor.Api.RFID
         }
 
         /// <summary>
-        /// Reads from block number blocks + 1 with an empty block list and checks the status byte
-        /// at index 3. It then returns blocks * 16 bytes from index 16, so 2 blocks return bytes 16
-        /// to 47. Zero or fewer blocks return an empty array with no card traffic.
+        /// Reads blocks + 1 blocks from block 0 and checks the status byte at index 3. It then
+        /// returns blocks * 16 bytes from index 16, so 2 blocks return bytes 16 to 47. Zero or
+        /// fewer blocks return an empty array with no card traffic.
         /// </summary>
         private byte[] SmartTagReadResponse(int blocks)
         {
             if(blocks > 0)
             {
                 int rBlock = blocks + 1;
-                byte[] outBuf = Read(0x0900, rBlock, 0);
+                byte[] outBuf = Read(0x0900, 0, rBlock);
 
                 if (outBuf[3] != 0xF0 && outBuf[3] != 0xF1) {
                     // something is wrong

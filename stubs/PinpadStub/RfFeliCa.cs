@@ -57,6 +57,10 @@ namespace PinpadStub
 
             public override byte[] Transceive(byte[] frame)
             {
+                if (frame[0] != frame.Length) // a frame whose length byte is not its length is not taken
+                {
+                    throw new DeviceError(RF_NO_ANSWER);
+                }
                 if (frame[1] == 0x00) // polling: system code, request code, time slot
                 {
                     return Detect();

@@ -147,6 +147,8 @@ namespace Sybedor.Api.Tests
             FeliCaCard card = Detect<FeliCaCard>("felica");
             card.Poll();
             Assert.Equal(CryptoTests.Hex("012E3C4D5E6F708100F1000000014300"), card.uuid);
+            // the same polling frame through Transieve: its length byte and data only
+            Assert.Equal(CryptoTests.Hex("01012E3C4D5E6F708100F1000000014300"), card.Transieve(CryptoTests.Hex("00FFFF0000")));
         }
 
         [Fact]

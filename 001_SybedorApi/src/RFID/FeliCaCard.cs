@@ -97,8 +97,8 @@ namespace Sybedor.Api.RFID
         public byte[] Transieve(byte[] data)
         {
             // Data goes in after a one-byte length prefix that counts itself, so 4 data bytes give
-            // a prefix of 5; the whole 256-byte buffer, zero after the data, is handed to the
-            // module, and the raw reply comes back with no header check.
+            // a prefix of 5; the prefix and the data are handed to the module, and the raw reply
+            // comes back with no header check.
             byte[] cmd_buf = new byte[256];
             if(data.Length > 255)
             {
@@ -107,7 +107,7 @@ namespace Sybedor.Api.RFID
 
             Array.Copy(data, 0, cmd_buf, 1, data.Length);
             cmd_buf[0] = (byte) (data.Length + 1);
-            byte[]  out_buf = this.mModule.TransmitCard(this.channel, cmd_buf, cmd_buf.Length);
+            byte[]  out_buf = this.mModule.TransmitCard(this.channel, cmd_buf, data.Length + 1);
             return out_buf;
         }
 

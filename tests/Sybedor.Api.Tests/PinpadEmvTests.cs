@@ -122,8 +122,9 @@ namespace Sybedor.Api.Tests
             Assert.Equal(EMVTagDetails.TAG_ASCIIZ, details.Type);
             Assert.Equal(16, details.MaxLength);
             Assert.Equal(5, details.Length);
-            pinpad.EmvSetTags(Hex("9F1A020826 5F2A020826"));
+            pinpad.EmvSetTags(Hex("9F1A020826 5F2A020826 5F570120"));
             Assert.Equal(Hex("9F1A020826 5F2A020826"), pinpad.EmvGetTags(Hex("9F1A 5F2A 9F02")));
+            Assert.Equal(Hex("20"), pinpad.EmvGetDataAsBinary(EMVTags.TAG_ACCOUNT_TYPE));
             Assert.Equal(Hex("0A0B0C0D 9F1A020826"), PinpadCardTests.Decrypt(pinpad.EmvGetTags3DESCBC(1, 0x0A0B0C0D, Hex("9F1A"))));
             pinpad.EmvUpdateTVR(2, 7, true);
             pinpad.EmvCheckTVR(2, 7);

@@ -296,7 +296,7 @@ namespace Sybedor.Api.Pinpad {
         public const int TAG_TC_HASH_VALUE = 0x98;
 
         /// <summary>Account Type.</summary>
-        public const int TAG_ACCOUNT_TYPE = 0x5f37;
+        public const int TAG_ACCOUNT_TYPE = 0x5f57;
 
         /// <summary>Bank Identifier Code (BIC)</summary>
         /// BIC is used to identify the egistution of a bank. The BIC shall be composed of four alphabetic + two language sensitive alphabetic or numeric

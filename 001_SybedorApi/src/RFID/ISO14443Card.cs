@@ -87,7 +87,7 @@ namespace Sybedor.Api.RFID
             }
 
             if ((sak & 0x02) == 0x00 && (sak & 0x08) == 0x00 && 
-                (sak & 0x10) == 0x00 && (sak & 0x20) == 0x01)
+                (sak & 0x10) == 0x00 && (sak & 0x20) == 0x20 && type == ContactlessCard.CARD_UNKNOWN)
             {
                 type = CARD_ISO14443A;
             }

@@ -59,7 +59,7 @@ namespace Sybedor.Api.RFID
                 afi = 0;
                 dsfid = 0;
                 maxBlocks = 0;
-                blockSize = 0;
+                blockSize = 4;
                 return true;
             }
 

@@ -114,7 +114,7 @@ namespace Sybedor.Api.RFID
 
         public int Write(int startBlock, byte[] data)
         {
-            var blocks = data.Length / 4;
+            var blocks = data.Length / blockSize;
 
             var request = new byte[System.Math.Max(32, 2 + uid.Length + 1 + ISO15_MAX_BLOCKS * blockSize)];
             var blocksWritten = 0;
@@ -162,11 +162,11 @@ namespace Sybedor.Api.RFID
                     {
                         int n = 1;
                         byte[] block = Read(startBlock, n);
-                        if (block.Length < 4)
+                        if (block.Length < blockSize)
                         {
                             throw new RFIDException(-20);
                         }
-                        for (int j = 0; j < 4; j++)
+                        for (int j = 0; j < blockSize; j++)
                         {
                             if (block[j] != data[d + j])
                             {

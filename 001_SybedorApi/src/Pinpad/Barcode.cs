@@ -65,7 +65,7 @@ namespace Sybedor.Api.Pinpad
         public const int BARCODE_UNKNOWN = -1;
 
         private int mType = -1;
-        private byte[] mData = null;
+        private byte[] mData = new byte[0];
         private bool mIsOpticonEngine = false;
 
         private Barcode(byte[] data, bool isOpticonEngine)
@@ -232,7 +232,7 @@ namespace Sybedor.Api.Pinpad
             if (t1 == 'S' && t2 == '0') { return BARCODE_CODE25_NI2OF5; }
             if (t1 == 'I') { return BARCODE_CODE25_I2OF5; }
             if (t1 == 'M') { return BARCODE_MSI_PLESSEY; }
-            if (t1 == 'X' && t2 == '0') { return BARCODE_MSI_PLESSEY; }
+            if (t1 == 'X' && t2 == '0') { return BARCODE_UNKNOWN; }
             if (t1 == 'B') { return BARCODE_TELEPEN; }
             if (t1 == 'C' && t2 == '0') { return BARCODE_CODE128; }
             if (t1 == 'C' && t2 == '1') { return BARCODE_EAN128; }

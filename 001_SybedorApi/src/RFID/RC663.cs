@@ -204,8 +204,9 @@ namespace Sybedor.Api.RFID {
 		/// Enable.
 		/// </summary>
 		private void RaiseOnCardDetected(ContactlessCard card) {            
-            if (mCardDetectHandler != null) {                
-                mCardDetectHandler.Invoke(this, new CardDetectEventArgs(card));
+            CardDetectHandler handler = mCardDetectHandler;
+            if (handler != null) {                
+                handler.Invoke(this, new CardDetectEventArgs(card));
             }
         }
 

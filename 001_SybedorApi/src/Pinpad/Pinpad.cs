@@ -1258,7 +1258,7 @@ namespace Sybedor.Api.Pinpad
         public byte[] ScEncryptedCAPDU(int slot, int algorithm, int keyID, byte[] data)
         {
             MemoryStream s = new MemoryStream();
-            if (algorithm == 0)
+            if (algorithm == ALG_APDU_DUKPT)
             {
                 byte[] ksn = DukptGenerateKeyOnline(keyID);
                 s.WriteByte(0x07);
@@ -1313,7 +1313,7 @@ namespace Sybedor.Api.Pinpad
         {
             MemoryStream s = new MemoryStream();
             s.WriteByte(0x0A);
-            s.WriteByte(0x87);
+            s.WriteByte(TRACKS_PREFIX | TRACK_1 | TRACK_2 | TRACK_3);
             s.WriteByte((byte)keyId);
             s.WriteByte((byte)(sessionId >> 24));
             s.WriteByte((byte)(sessionId >> 16));
@@ -1626,7 +1626,7 @@ namespace Sybedor.Api.Pinpad
                         try
                         {
                             ExecuteCmd(COMMAND_IO, s.ToArray());
-                            errorCode = 0;
+                            errorCode = ERROR_NONE;
                             break;
                         }
                         catch (PinpadException ex)
@@ -2124,7 +2124,7 @@ namespace Sybedor.Api.Pinpad
             byte[] nameBytes = Encoding.UTF8.GetBytes(name.PadRight(16).Substring(0, 16));
             s.Write(nameBytes, 0, nameBytes.Length);
 
-            s.WriteByte((byte)0x06);
+            s.WriteByte(IMAGE_FORMAT_FILE);
             s.WriteByte((byte)0);
             s.WriteByte((byte)width);
             s.WriteByte((byte)(width >> 8));
@@ -2597,7 +2597,7 @@ namespace Sybedor.Api.Pinpad
             MemoryStream s = new MemoryStream();
             s.WriteByte(0x03);
             byte[] data = ExecuteEmvCmd(s.ToArray());
-            if (mEMVLastStatus != 0)
+            if (mEMVLastStatus != EMVStatusCodes.EMV_SUCCESS)
             {
                 return null;
             }
@@ -2666,7 +2666,7 @@ namespace Sybedor.Api.Pinpad
             MemoryStream s = new MemoryStream();
             s.WriteByte(0x06);
             byte[] data = ExecuteEmvCmd(s.ToArray());
-            if (mEMVLastStatus != 1 && mEMVLastStatus != 2)
+            if (mEMVLastStatus != EMVStatusCodes.EMV_LIST_AVAILABLE && mEMVLastStatus != EMVStatusCodes.EMV_APPLICATION_AVAILABLE)
             {
                 return null;
             }
@@ -3023,7 +3023,7 @@ namespace Sybedor.Api.Pinpad
             s.WriteByte((byte)tag);
             s.WriteByte((byte)(tag >> 8));
             byte[] result = ExecuteEmvCmd(s.ToArray());
-            if (mEMVLastStatus != 0)
+            if (mEMVLastStatus != EMVStatusCodes.EMV_SUCCESS)
             {
                 return null;
             }
@@ -3043,7 +3043,7 @@ namespace Sybedor.Api.Pinpad
             s.WriteByte((byte)tag);
             s.WriteByte((byte)(tag >> 8));
             byte[] result = ExecuteEmvCmd(s.ToArray());
-            if (mEMVLastStatus != 0)
+            if (mEMVLastStatus != EMVStatusCodes.EMV_SUCCESS)
             {
                 return null;
             }
@@ -3063,7 +3063,7 @@ namespace Sybedor.Api.Pinpad
             s.WriteByte((byte)tag);
             s.WriteByte((byte)(tag >> 8));
             byte[] result = ExecuteEmvCmd(s.ToArray());
-            if (mEMVLastStatus != 0)
+            if (mEMVLastStatus != EMVStatusCodes.EMV_SUCCESS)
             {
                 return null;
             }

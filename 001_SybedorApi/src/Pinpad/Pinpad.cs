@@ -581,9 +581,9 @@ namespace Sybedor.Api.Pinpad
             byte[] buf = new byte[5 + length + 1];
             int pos = 0;
             int lrc = 0;
-            buf[pos++] = (byte)0x3E;
+            buf[pos++] = 0x3E;
             buf[pos++] = (byte)command;
-            buf[pos++] = (byte)0x00;
+            buf[pos++] = 0x00;
             buf[pos++] = (byte)(length >> 8);
             buf[pos++] = (byte)(length);
             if (data != null && length > 0)
@@ -627,8 +627,7 @@ namespace Sybedor.Api.Pinpad
                     int status = mPacketBuffer[2] & 0xFF;
                     if (status != ERROR_NONE)
                     {
-                        PinpadException ex = new PinpadException(status);
-                        throw ex;
+                        throw new PinpadException(status);
                     }
                     int dataLen = ((mPacketBuffer[3] & 0xFF) << 8) + (mPacketBuffer[4] & 0xFF);
                     result = new byte[dataLen];
@@ -658,8 +657,7 @@ namespace Sybedor.Api.Pinpad
             {
                 try
                 {
-                    int expectedLen;
-                    expectedLen = 6;
+                    int expectedLen = 6;
                     if (packetLen < expectedLen)
                     {
                         packetLen += read(packetBuffer, packetLen, packetBuffer.Length - packetLen);
@@ -722,11 +720,9 @@ namespace Sybedor.Api.Pinpad
         {
             lock (this)
             {
-                byte[] resData;
                 ClearPacketBuffer();
                 WritePacket(command, data, offset, length);
-                resData = ReadPacket(ms);
-                return resData;
+                return ReadPacket(ms);
             }
         }
 
@@ -951,7 +947,7 @@ namespace Sybedor.Api.Pinpad
             s.WriteByte((byte)key);
             s.WriteByte((byte)usage);
             s.WriteByte((byte)(usage == 0 ? 0 : version));
-            s.WriteByte((byte)0x00);
+            s.WriteByte(0x00);
             s.Write(data, 0, data.Length);
             return ExecuteCmd(COMMAND_3DES, s.ToArray());
         }
@@ -967,7 +963,7 @@ namespace Sybedor.Api.Pinpad
             s.WriteByte((byte)key);
             s.WriteByte((byte)usage);
             s.WriteByte((byte)(usage == 0 ? 0 : version));
-            s.WriteByte((byte)0x01);
+            s.WriteByte(0x01);
             s.Write(data, 0, data.Length);
             return ExecuteCmd(COMMAND_3DES, s.ToArray());
         }
@@ -1601,17 +1597,17 @@ namespace Sybedor.Api.Pinpad
             {
                 s.WriteByte(0x20);
             }
-            s.WriteByte(((byte)x));
-            s.WriteByte(((byte)y));
-            s.WriteByte(((byte)echo));
-            s.WriteByte(((byte)timeout));
+            s.WriteByte((byte)x);
+            s.WriteByte((byte)y);
+            s.WriteByte((byte)echo);
+            s.WriteByte((byte)timeout);
             if (minPin >= 1 && maxPin >= minPin)
             {
-                s.WriteByte(((byte)minPin));
-                s.WriteByte(((byte)maxPin));
+                s.WriteByte((byte)minPin);
+                s.WriteByte((byte)maxPin);
             }
             s.Write(message, 0, message.Length);
-            s.WriteByte(((byte)0));
+            s.WriteByte(0);
             ExecuteCmd(COMMAND_IO, s.ToArray());
             mEnterPinActive = true;
             new Thread(() =>
@@ -1916,7 +1912,7 @@ namespace Sybedor.Api.Pinpad
         {
             MemoryStream s = new MemoryStream();
             s.WriteByte(0x10);
-            s.WriteByte((byte)0x01);
+            s.WriteByte(0x01);
             s.WriteByte((byte)animation);
             s.WriteByte((byte)x);
             s.WriteByte((byte)y);
@@ -1930,16 +1926,16 @@ namespace Sybedor.Api.Pinpad
             s.WriteByte(0x10);
             if (animation == ANIM_ALL)
             {
-                s.WriteByte((byte)0x03);
+                s.WriteByte(0x03);
             }
             else
             {
-                s.WriteByte((byte)0x00);
+                s.WriteByte(0x00);
             }
             s.WriteByte((byte)animation);
-            s.WriteByte((byte)0x00);
-            s.WriteByte((byte)0x00);
-            s.WriteByte((byte)0x00);
+            s.WriteByte(0x00);
+            s.WriteByte(0x00);
+            s.WriteByte(0x00);
             ExecuteCmd(COMMAND_IO, s.ToArray());
         }
 
@@ -2023,7 +2019,7 @@ namespace Sybedor.Api.Pinpad
         {
             MemoryStream s = new MemoryStream();
             s.WriteByte(0x31);
-            s.WriteByte((byte)(0x00));
+            s.WriteByte(0x00);
             byte[] result = ExecuteCmd(COMMAND_IO, s.ToArray());
             int color = (result[0] << 24);
             color += (result[1] << 16);
@@ -2036,7 +2032,7 @@ namespace Sybedor.Api.Pinpad
         {
             MemoryStream s = new MemoryStream();
             s.WriteByte(0x30);
-            s.WriteByte((byte)(0x01));
+            s.WriteByte(0x01);
             s.WriteByte((byte)((color >> 24) & 0xFF));
             s.WriteByte((byte)((color >> 16) & 0xFF));
             s.WriteByte((byte)((color >> 8) & 0xFF));
@@ -2058,10 +2054,10 @@ namespace Sybedor.Api.Pinpad
 
             s.WriteByte((byte)format);
             s.WriteByte((byte)(format >> 8));
-            s.WriteByte((byte)0);
-            s.WriteByte((byte)0);
-            s.WriteByte((byte)0);
-            s.WriteByte((byte)0);
+            s.WriteByte(0);
+            s.WriteByte(0);
+            s.WriteByte(0);
+            s.WriteByte(0);
             s.WriteByte((byte)width);
             s.WriteByte((byte)(width >> 8));
             s.WriteByte((byte)height);
@@ -2125,15 +2121,15 @@ namespace Sybedor.Api.Pinpad
             s.Write(nameBytes, 0, nameBytes.Length);
 
             s.WriteByte(IMAGE_FORMAT_FILE);
-            s.WriteByte((byte)0);
+            s.WriteByte(0);
             s.WriteByte((byte)width);
             s.WriteByte((byte)(width >> 8));
             s.WriteByte((byte)height);
             s.WriteByte((byte)(height >> 8));
             s.WriteByte((byte)data.Length);
             s.WriteByte((byte)(data.Length >> 8));
-            s.WriteByte((byte)0);
-            s.WriteByte((byte)0);
+            s.WriteByte(0);
+            s.WriteByte(0);
 
             ExecuteCmd(COMMAND_IO, s.ToArray());
             int pos = 0;
@@ -2183,7 +2179,7 @@ namespace Sybedor.Api.Pinpad
         {
             MemoryStream s = new MemoryStream();
             s.WriteByte(0x31);
-            s.WriteByte((byte)(0x01));
+            s.WriteByte(0x01);
             byte[] result = ExecuteCmd(COMMAND_IO, s.ToArray());
             int color = (result[0] << 24);
             color += (result[1] << 16);
@@ -2296,8 +2292,7 @@ namespace Sybedor.Api.Pinpad
             int hour = (data[3] & 0xFF);
             int min = (data[4] & 0xFF);
             int sec = (data[5] & 0xFF);
-            DateTime result = new DateTime(year, month, day, hour, min, sec);
-            return result;
+            return new DateTime(year, month, day, hour, min, sec);
         }
 
         /**
@@ -2347,7 +2342,7 @@ namespace Sybedor.Api.Pinpad
         {
             MemoryStream s = new MemoryStream();
             s.WriteByte(0x04);
-            s.WriteByte((byte)0x00);
+            s.WriteByte(0x00);
             s.WriteByte((byte)led);
             s.Write(pattern, 0, pattern.Length);
             ExecuteCmd(COMMAND_SYSTEM, s.ToArray());
@@ -2410,7 +2405,7 @@ namespace Sybedor.Api.Pinpad
             s.WriteByte((byte)(address >> 8));
             s.WriteByte((byte)(address >> 16));
             s.WriteByte((byte)(address >> 24));
-            s.WriteByte((byte)0x00);
+            s.WriteByte(0x00);
             s.Write(data, 0, data.Length);
             ExecuteCmd(COMMAND_SYSTEM, s.ToArray());
         }
@@ -2447,8 +2442,7 @@ namespace Sybedor.Api.Pinpad
             bool tampered = (result[1] & 0x08) > 0;
             int temperature = result[2] & 0xFF;
 
-            HardwareInfo info = new HardwareInfo(batteryPercentage, batteryLow, batteryCharging, powerConnected, tampered, temperature);
-            return info;
+            return new HardwareInfo(batteryPercentage, batteryLow, batteryCharging, powerConnected, tampered, temperature);
         }
 
         /**
@@ -2624,7 +2618,7 @@ namespace Sybedor.Api.Pinpad
         {
             MemoryStream s = new MemoryStream();
             s.WriteByte(0x04);
-            s.WriteByte((warmReset ? ((byte)0x01) : ((byte)0x00)));
+            s.WriteByte((byte)(warmReset ? 0x01 : 0x00));
             s.Write(atr, 0, atr.Length);
             ExecuteEmvCmd(s.ToArray());
         }
@@ -2642,7 +2636,7 @@ namespace Sybedor.Api.Pinpad
             MemoryStream s = new MemoryStream();
             s.WriteByte(0x05);
             s.WriteByte((byte)method);
-            s.WriteByte((includeBlocked ? ((byte)0x01) : ((byte)0x00)));
+            s.WriteByte((byte)(includeBlocked ? 0x01 : 0x00));
             s.WriteByte((byte)applications.Length);
             for (int i = 0; i < applications.Length; i++)
             {
@@ -3585,7 +3579,7 @@ namespace Sybedor.Api.Pinpad
         {
             MemoryStream s = new MemoryStream();
             s.WriteByte(0x01);
-            s.WriteByte(on ? (byte)0x01 : (byte)0x00);
+            s.WriteByte((byte)(on ? 0x01 : 0x00));
             ExecuteCmd(0x42, s.ToArray());
         }
 

@@ -610,10 +610,10 @@ namespace Sybedor.Api.Pinpad
 
         private byte[] ReadPacket(int ms)
         {
-            long elapsed = Environment.TickCount + ms;
+            long deadline = Environment.TickCount + ms;
             while (mPacketBufferLen == 0)
             {
-                if (elapsed < Environment.TickCount)
+                if (deadline < Environment.TickCount)
                 {
                     throw new IOException("Operation timeout expired");
                 }
@@ -1828,22 +1828,22 @@ namespace Sybedor.Api.Pinpad
             MemoryStream s = new MemoryStream();
             byte[] data = new byte[(DisplayWidth * DisplayHeight + 7) / 8];
             int pos = 0;
-            int argbWhite;
+            int pixel;
             int offset = -width;
             for (int row = 0, col; row < height; row++)
             {
                 int b = row % 8;
-                int idx = 1 << b;
+                int mask = 1 << b;
                 if (b == 0)
                 {
                     offset += width;
                 }
                 for (col = 0; col < width; col++)
                 {
-                    argbWhite = argb[pos++];
-                    if ((argbWhite & 0x00FFFFFF) == 0)
+                    pixel = argb[pos++];
+                    if ((pixel & 0x00FFFFFF) == 0)
                     {
-                        data[offset + col] |= (byte)idx;
+                        data[offset + col] |= (byte)mask;
                     }
                 }
             }
@@ -1870,23 +1870,23 @@ namespace Sybedor.Api.Pinpad
             MemoryStream s = new MemoryStream();
             byte[] data = new byte[(DisplayWidth * DisplayHeight + 7) / 8];
             int pos = 0;
-            int argbWhite;
+            int pixel;
             int offset = -width;
 
             for (int row = 0, col = 0; row < height; row++)
             {
                 int b = row % 8;
-                int idx = 1 << b;
+                int mask = 1 << b;
                 if (b == 0)
                 {
                     offset += width;
                 }
                 for (col = 0; col < width; col++)
                 {
-                    argbWhite = argb[pos++];
-                    if ((argbWhite & 0x00FFFFFF) == 0)
+                    pixel = argb[pos++];
+                    if ((pixel & 0x00FFFFFF) == 0)
                     {
-                        data[offset + col] |= (byte)idx;
+                        data[offset + col] |= (byte)mask;
                     }
                 }
             }
@@ -1987,9 +1987,9 @@ namespace Sybedor.Api.Pinpad
         public int UiEnterGratuity(int timeout, bool decimalSeparator, int maxValue, int defValue)
         {
             MemoryStream s = new MemoryStream();
-            int base_timeout = (timeout + 999) / 1000;
+            int timeoutSeconds = (timeout + 999) / 1000;
             s.WriteByte(0x25);
-            s.WriteByte((byte)base_timeout);
+            s.WriteByte((byte)timeoutSeconds);
             s.WriteByte((byte)(decimalSeparator ? 1 : 0));
             s.WriteByte((byte)maxValue);
             s.WriteByte((byte)(maxValue >> 8));
@@ -2511,11 +2511,11 @@ namespace Sybedor.Api.Pinpad
             MemoryStream s = new MemoryStream();
             s.WriteByte(0x1D);
             byte[] result = ExecuteCmd(COMMAND_SYSTEM, s.ToArray());
-            int data = (result[3] << 24);
-            data += (result[2] << 16);
-            data += (result[1] << 8);
-            data += (result[0]);
-            return data;
+            int counter = (result[3] << 24);
+            counter += (result[2] << 16);
+            counter += (result[1] << 8);
+            counter += (result[0]);
+            return counter;
         }
 
         /**
@@ -3194,20 +3194,20 @@ namespace Sybedor.Api.Pinpad
          */
         public void Emv2LoadConfiguration(int type, byte[] data)
         {
-            byte[] bufFirst = new byte[5]; // F1[B] [L1][L1][L1][L1]
-            bufFirst[0] = (byte) type;
-            bufFirst[1] = (byte)(data.Length >> 24);
-            bufFirst[2] = (byte)(data.Length >> 16);
-            bufFirst[3] = (byte)(data.Length >> 8);
-            bufFirst[4] = (byte)data.Length;
-            Emv2Transmit(0x51, bufFirst);
+            byte[] buf = new byte[5]; // F1[B] [L1][L1][L1][L1]
+            buf[0] = (byte) type;
+            buf[1] = (byte)(data.Length >> 24);
+            buf[2] = (byte)(data.Length >> 16);
+            buf[3] = (byte)(data.Length >> 8);
+            buf[4] = (byte)data.Length;
+            Emv2Transmit(0x51, buf);
             int pos = 0;
             while (pos < data.Length)
             {
                 int len = Math.Min(data.Length - pos, 256);
-                bufFirst = new byte[len];
-                Array.Copy(data, pos, bufFirst, 0, bufFirst.Length);
-                Emv2Transmit(0x52, bufFirst);
+                buf = new byte[len];
+                Array.Copy(data, pos, buf, 0, buf.Length);
+                Emv2Transmit(0x52, buf);
                 pos += len;
             }
             Emv2Transmit(0x53, new byte[0]);
@@ -3378,7 +3378,7 @@ namespace Sybedor.Api.Pinpad
             BerTlv tlvFormat = new BerTlv(0xC1, new byte[] { (byte)(format >> 24), (byte)(format >> 16), (byte)(format >> 8), (byte)format });
             BerTlv tlvKeyID = new BerTlv(0xC2, new byte[] { (byte)(key >> 24), (byte)(key >> 16), (byte)(key >> 8), (byte)key });
             BerTlv tlvTagsList = new BerTlv(0xC3, tags);
-            BerTlv tlvInventId = new BerTlv(0xC4, new byte[] { (byte)(packetID >> 24), (byte)(packetID >> 16), (byte)(packetID >> 8), (byte)packetID });
+            BerTlv tlvPacketId = new BerTlv(0xC4, new byte[] { (byte)(packetID >> 24), (byte)(packetID >> 16), (byte)(packetID >> 8), (byte)packetID });
             MemoryStream s = new MemoryStream();
             byte[] data = tlvFormat.ToByteArray();
             s.Write(data, 0, data.Length);
@@ -3386,7 +3386,7 @@ namespace Sybedor.Api.Pinpad
             s.Write(data, 0, data.Length);            
             data = tlvTagsList.ToByteArray();
             s.Write(data, 0, data.Length);
-            data = tlvInventId.ToByteArray();
+            data = tlvPacketId.ToByteArray();
             s.Write(data, 0, data.Length);
             return Emv2Transmit(0x07, s.ToArray());
         }
@@ -3526,7 +3526,7 @@ namespace Sybedor.Api.Pinpad
 	     */
         private static void DitherImageByFloydSteinberg(int[] grayscale, int width, int height)
         {
-            int pixel, pixelTobeConverted, shiftedVal;
+            int pixel, error, shiftedVal;
 
             int boundsX = width - 1;
             int boundsY = height - 1;
@@ -3539,17 +3539,17 @@ namespace Sybedor.Api.Pinpad
                     if (pixel < 128)
                     {
                         grayscale[ptr] = 0;
-                        pixelTobeConverted = pixel;
+                        error = pixel;
                     }
                     else
                     {
                         grayscale[ptr] = 0xFF;
-                        pixelTobeConverted = pixel - 0xFF;
+                        error = pixel - 0xFF;
                     }
                     // Raster direction = Left to Right
                     if (x != boundsX)
                     {
-                        shiftedVal = grayscale[ptr + 1] + ((pixelTobeConverted * 7) / 16);
+                        shiftedVal = grayscale[ptr + 1] + ((error * 7) / 16);
                         shiftedVal = shiftedVal < 0 ? 0 : (shiftedVal > 255 ? 255 : shiftedVal);
                         grayscale[ptr + 1] = shiftedVal;
                     }
@@ -3560,7 +3560,7 @@ namespace Sybedor.Api.Pinpad
                         {
                             if ((x + i >= 0) && (x + i < width))
                             {
-                                shiftedVal = grayscale[ptr + width + i] + ((pixelTobeConverted * dither[k]) / 16);
+                                shiftedVal = grayscale[ptr + width + i] + ((error * dither[k]) / 16);
                                 shiftedVal = shiftedVal < 0 ? 0 : (shiftedVal > 255 ? 255 : shiftedVal);
                                 grayscale[ptr + width + i] = shiftedVal;
                             }

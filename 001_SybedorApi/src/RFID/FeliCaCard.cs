@@ -11,6 +11,7 @@ namespace Sybedor.Api.RFID
 {
     using System;
     using System.Threading;
+    using Sybedor.Api.Common;
 
     public class FeliCaCard : ContactlessCard
     {
@@ -139,7 +140,7 @@ namespace Sybedor.Api.RFID
             // Error -6 is what Read treats as a timeout and retries.
             if (outBuf.Length < 9) {
                 // too short reply
-                throw new RFIDException(-6);
+                throw new RFIDException(ErrorCodes.ETIMEOUT);
             }
             // The result keeps the reply's first byte and then everything from offset 9 on: a
             // 20-byte reply yields 12 bytes. Read, Write and the Smart Tag writes check the status
@@ -179,7 +180,7 @@ namespace Sybedor.Api.RFID
                 try {
                     outBuf = TransmitRawCommand(0x06, buf, size);
                 } catch (RFIDException e) {
-                    if (e.ErrorCode == -6) {
+                    if (e.ErrorCode == ErrorCodes.ETIMEOUT) {
                         // assume timeout and repeat
                         continue;
                     } else {
@@ -192,14 +193,14 @@ namespace Sybedor.Api.RFID
             if (outBuf != null) {
                 if (outBuf[1] != 0 || outBuf[2] != 0) {
                     // not successful
-                    throw new RFIDException(-20);
+                    throw new RFIDException(ErrorCodes.EFAILED);
                 }
                 byte[] data = new byte[outBuf.Length - 3];
                 Array.Copy(outBuf, 3, data, 0, data.Length);
                 return data;
             } else {
                 // all repeat attempts failed with timeout
-                throw new RFIDException(-20);
+                throw new RFIDException(ErrorCodes.EFAILED);
             }
 
         }
@@ -231,7 +232,7 @@ namespace Sybedor.Api.RFID
             // check result
             if (outBuf[1] != 0 || outBuf[2] != 0) {
                 // not successful
-                throw new RFIDException(-20);
+                throw new RFIDException(ErrorCodes.EFAILED);
             }
         }
 
@@ -268,7 +269,7 @@ namespace Sybedor.Api.RFID
                 // check result
                 if (outBuf[1] != 0 || outBuf[2] != 0) {
                     // not successful
-                    throw new RFIDException(-20);
+                    throw new RFIDException(ErrorCodes.EFAILED);
                 }
                 // Smart Tag take a while to finish processing, use polling
                 int blocks = 1;
@@ -288,7 +289,7 @@ namespace Sybedor.Api.RFID
                     // attempts, until a completed status arrives.
                     if (!ignoreErrors) {
                         // operation completed with error
-                        throw new RFIDException(-20);
+                        throw new RFIDException(ErrorCodes.EFAILED);
                     }
                 }
                 Thread.Sleep(100);
@@ -315,7 +316,7 @@ namespace Sybedor.Api.RFID
 
                 if (outBuf[3] != 0xF0 && outBuf[3] != 0xF1) {
                     // something is wrong
-                    throw new RFIDException(-20);
+                    throw new RFIDException(ErrorCodes.EFAILED);
                 }
 
                 byte[] data = new byte[blocks*16];
@@ -380,7 +381,7 @@ namespace Sybedor.Api.RFID
             // check result
             if (outBuf[1] != 0 || outBuf[2] != 0) {
                 // not successful
-                throw new RFIDException(-20);
+                throw new RFIDException(ErrorCodes.EFAILED);
             }
         }
 
@@ -468,7 +469,7 @@ namespace Sybedor.Api.RFID
         public void SmartTagDisplayLayout(int layout)
         {
             byte[] param = new byte[8];
-            param[5] = (byte) 0x03;
+            param[5] = FELICA_SMARTTAG_DRAW_USE_LAYOUT;
             param[6] = (byte) layout;
             param[7] = (byte) 0x01;
             SmartTagCommand(0xA0, 0x01, 0x01, param, 0, null);

@@ -1,4 +1,5 @@
 using System;
+using Sybedor.Api.Common;
 using Sybedor.Api.Util;
 
 namespace Sybedor.Api.RFID
@@ -141,7 +142,7 @@ namespace Sybedor.Api.RFID
             Array.Copy(key, 0, req, offs, key.Length);
             offs += key.Length;
 
-            mModule.TransmitCard(1, req, offs);
+            mModule.TransmitCard(RC663.CHANNEL_ISO1443A, req, offs);
         }
 
         public void Authenticate(char type, int address, byte[] key)
@@ -204,7 +205,7 @@ namespace Sybedor.Api.RFID
             {
                 byte[] res = mModule.TransmitCard(channel, req, offs);
                 if (res.Length < 16)
-                    throw new RFIDException(-6);
+                    throw new RFIDException(ErrorCodes.ETIMEOUT);
                 return res;
             }
             catch (RFIDException)

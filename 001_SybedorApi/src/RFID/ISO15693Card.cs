@@ -1,5 +1,6 @@
 using System;
 using System.Threading;
+using Sybedor.Api.Common;
 
 namespace Sybedor.Api.RFID
 {
@@ -80,7 +81,7 @@ namespace Sybedor.Api.RFID
             var request = new byte[32];
             var i = 0;
 
-            request[i++] = ISO15_LOCK_BLOCK; // flags
+            request[i++] = ISO15_FLAG_CARD_ADDRESSED | ISO15_FLAG_LOW_DATA_RATE; // flags
             request[i++] = ISO15_LOCK_BLOCK; // command
 
             System.Array.Copy(uid, 0, request, i, uid.Length);
@@ -95,7 +96,7 @@ namespace Sybedor.Api.RFID
             var request = new byte[32];
             var i = 0;
 
-            request[i++] = ISO15_LOCK_BLOCK; // flags
+            request[i++] = ISO15_FLAG_CARD_ADDRESSED | ISO15_FLAG_LOW_DATA_RATE; // flags
             request[i++] = ISO15_READ; // command
 
             System.Array.Copy(uid, 0, request, i, uid.Length);
@@ -118,7 +119,7 @@ namespace Sybedor.Api.RFID
 
             var request = new byte[System.Math.Max(32, 2 + uid.Length + 1 + ISO15_MAX_BLOCKS * blockSize)];
             var blocksWritten = 0;
-            var flags = (byte) ISO15_LOCK_BLOCK;
+            var flags = (byte) (ISO15_FLAG_CARD_ADDRESSED | ISO15_FLAG_LOW_DATA_RATE);
 
             for (var d = 0;;)
             {
@@ -158,19 +159,19 @@ namespace Sybedor.Api.RFID
                     }
 
                     // Brisavan64 verification
-                    if (exception.ErrorCode == -6 && brisavan64Card)
+                    if (exception.ErrorCode == ErrorCodes.ETIMEOUT && brisavan64Card)
                     {
                         int n = 1;
                         byte[] block = Read(startBlock, n);
                         if (block.Length < blockSize)
                         {
-                            throw new RFIDException(-20);
+                            throw new RFIDException(ErrorCodes.EFAILED);
                         }
                         for (int j = 0; j < blockSize; j++)
                         {
                             if (block[j] != data[d + j])
                             {
-                                throw new RFIDException(-20);
+                                throw new RFIDException(ErrorCodes.EFAILED);
                             }
                         }
                     }
@@ -198,7 +199,7 @@ namespace Sybedor.Api.RFID
             var request = new byte[32];
             var i = 0;
 
-            request[i++] = ISO15_LOCK_BLOCK; // flags
+            request[i++] = ISO15_FLAG_CARD_ADDRESSED | ISO15_FLAG_LOW_DATA_RATE; // flags
             request[i++] = ISO15_SELECT; // command
 
             System.Array.Copy(uid, 0, request, i, uid.Length);
@@ -212,7 +213,7 @@ namespace Sybedor.Api.RFID
             var request = new byte[128];
             var i = 0;
 
-            request[i++] = ISO15_LOCK_BLOCK; // flags
+            request[i++] = ISO15_FLAG_CARD_ADDRESSED | ISO15_FLAG_LOW_DATA_RATE; // flags
             request[i++] = ISO15_RESET; // command
 
             System.Array.Copy(uid, 0, request, i, uid.Length);
@@ -226,7 +227,7 @@ namespace Sybedor.Api.RFID
             var request = new byte[128];
             var i = 0;
 
-            request[i++] = ISO15_LOCK_BLOCK; // flags
+            request[i++] = ISO15_FLAG_CARD_ADDRESSED | ISO15_FLAG_LOW_DATA_RATE; // flags
             request[i++] = ISO15_HALT; // command
 
             System.Array.Copy(uid, 0, request, i, uid.Length);
@@ -240,7 +241,7 @@ namespace Sybedor.Api.RFID
             var request = new byte[256];
             var i = 0;
 
-            request[i++] = ISO15_LOCK_BLOCK; // flags
+            request[i++] = ISO15_FLAG_CARD_ADDRESSED | ISO15_FLAG_LOW_DATA_RATE; // flags
             request[i++] = ISO15_WRITE_AFI; // command
 
             System.Array.Copy(uid, 0, request, i, uid.Length);
@@ -256,7 +257,7 @@ namespace Sybedor.Api.RFID
             var request = new byte[256];
             var i = 0;
 
-            request[i++] = ISO15_LOCK_BLOCK; // flags
+            request[i++] = ISO15_FLAG_CARD_ADDRESSED | ISO15_FLAG_LOW_DATA_RATE; // flags
             request[i++] = ISO15_LOCK_AFI; // command
 
             System.Array.Copy(uid, 0, request, i, uid.Length);
@@ -270,7 +271,7 @@ namespace Sybedor.Api.RFID
             var request = new byte[256];
             var i = 0;
 
-            request[i++] = ISO15_LOCK_BLOCK; // flags
+            request[i++] = ISO15_FLAG_CARD_ADDRESSED | ISO15_FLAG_LOW_DATA_RATE; // flags
             request[i++] = ISO15_WRITE_DSFID; // command
 
             System.Array.Copy(uid, 0, request, i, uid.Length);
@@ -286,7 +287,7 @@ namespace Sybedor.Api.RFID
             var request = new byte[256];
             var i = 0;
 
-            request[i++] = ISO15_LOCK_BLOCK; // flags
+            request[i++] = ISO15_FLAG_CARD_ADDRESSED | ISO15_FLAG_LOW_DATA_RATE; // flags
             request[i++] = ISO15_LOCK_DSFID; // command
 
             System.Array.Copy(uid, 0, request, i, uid.Length);
@@ -300,7 +301,7 @@ namespace Sybedor.Api.RFID
             var request = new byte[128];
             var i = 0;
 
-            request[i++] = ISO15_LOCK_BLOCK; // flags
+            request[i++] = ISO15_FLAG_CARD_ADDRESSED | ISO15_FLAG_LOW_DATA_RATE; // flags
             request[i++] = ISO15_GET_MULTIPLE_BLOCK_SECURITY_STATUS; // command
 
             System.Array.Copy(uid, 0, request, i, uid.Length);
@@ -322,7 +323,7 @@ namespace Sybedor.Api.RFID
             var request = new byte[256];
             var i = 0;
 
-            request[i++] = ISO15_LOCK_BLOCK; // flags
+            request[i++] = ISO15_FLAG_CARD_ADDRESSED | ISO15_FLAG_LOW_DATA_RATE; // flags
             request[i++] = ISO15_GET_SYSTEM_INFO; // command
 
             System.Array.Copy(uid, 0, request, i, uid.Length);
@@ -378,7 +379,7 @@ namespace Sybedor.Api.RFID
         {
             if (response == null || response.Length < length)
             {
-                throw new RFIDException(-6);
+                throw new RFIDException(ErrorCodes.ETIMEOUT);
             }
         }
     }

@@ -227,8 +227,8 @@ namespace Sybedor.Api.RFID {
 						byte[] packet = mPackets[0];
 						mPackets.RemoveAt(0);
 						int error = -packet[1];
-						byte[] payload = new byte[packet.Length - 4];
-						Array.Copy(packet, 4, payload, 0, payload.Length);
+						byte[] payload = new byte[packet.Length - PACKET_HEADER_SIZE];
+						Array.Copy(packet, PACKET_HEADER_SIZE, payload, 0, payload.Length);
 						if (error != 0) {
 							throw new RFIDException(error);
 						} else {
@@ -262,13 +262,13 @@ namespace Sybedor.Api.RFID {
 		/// </summary>
 		private byte[] Transmit(int channel, int command, byte[] data) {
 			lock (this) {
-				byte[] packet = new byte[4 + data.Length];
+				byte[] packet = new byte[PACKET_HEADER_SIZE + data.Length];
                 Log.LogD("RC663::Transmit: channel=" + channel + ", command=" + command + ", data=", data);
 				packet[0] = (byte) channel;
 				packet[1] = (byte) command;
 				packet[2] = (byte) (data.Length >> 8);
 				packet[3] = (byte) (data.Length >> 0);
-				Array.Copy(data, 0, packet, 4, data.Length);
+				Array.Copy(data, 0, packet, PACKET_HEADER_SIZE, data.Length);
 				return Transmit(packet);
 			}
 		}

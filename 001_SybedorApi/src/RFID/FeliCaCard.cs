@@ -108,8 +108,7 @@ namespace Sybedor.Api.RFID
 
             Array.Copy(data, 0, cmd_buf, 1, data.Length);
             cmd_buf[0] = (byte) (data.Length + 1);
-            byte[]  out_buf = this.mModule.TransmitCard(this.channel, cmd_buf, data.Length + 1);
-            return out_buf;
+            return this.mModule.TransmitCard(this.channel, cmd_buf, data.Length + 1);
         }
 
         public byte[] SendCommand(int command, byte[] data)
@@ -251,11 +250,11 @@ namespace Sybedor.Api.RFID
                 Array.Clear(buf, 0, buf.Length);
                 buf[size++] = 0x01;
                 buf[size++] = 0x09;
-                buf[size++] = (byte) 0x00;
+                buf[size++] = 0x00;
                 buf[size++] = 0x01;
                 buf[size++] = 0x80;
                 buf[size++] = 0x00;
-                buf[size++] = (byte) 0xD0;
+                buf[size++] = 0xD0;
                 buf[size++] = 0x01;
                 buf[size++] = 0x01;
                 buf[size++] = 0x00;
@@ -264,16 +263,14 @@ namespace Sybedor.Api.RFID
                 buf[size++] = 0x00;
                 buf[size++] = 0x00;
                 size = size + 8; // rest is zero
-                byte[] outBuf;
-                outBuf = TransmitRawCommand(8, buf, size);
+                byte[] outBuf = TransmitRawCommand(8, buf, size);
                 // check result
                 if (outBuf[1] != 0 || outBuf[2] != 0) {
                     // not successful
                     throw new RFIDException(ErrorCodes.EFAILED);
                 }
                 // Smart Tag take a while to finish processing, use polling
-                int blocks = 1;
-                outBuf = Read(0x0900, 0, blocks);
+                outBuf = Read(0x0900, 0, 1);
                 // Takes the tag's sequence number so the next SmartTagCommand continues from it.
                 this.mFelicaSeq = outBuf[4];
                 // 0xF2 (busy) also ends the loop when wait is false, so such callers never block
@@ -311,8 +308,7 @@ namespace Sybedor.Api.RFID
         {
             if(blocks > 0)
             {
-                int rBlock = blocks + 1;
-                byte[] outBuf = Read(0x0900, 0, rBlock);
+                byte[] outBuf = Read(0x0900, 0, blocks + 1);
 
                 if (outBuf[3] != 0xF0 && outBuf[3] != 0xF1) {
                     // something is wrong
@@ -342,7 +338,7 @@ namespace Sybedor.Api.RFID
             buf[size++] = (byte) (blocks + 1);
 
             for (int i = 0; i < blocks + 1; i++) {
-                buf[size++] = (byte) 0x80;
+                buf[size++] = 0x80;
                 buf[size++] = 0x00;
             }
             buf[size++] = (byte) command;
@@ -360,7 +356,7 @@ namespace Sybedor.Api.RFID
                     this.mFelicaSeq = 0x01;
                 }
             }
-            buf[size++] = (byte)this.mFelicaSeq;
+            buf[size++] = this.mFelicaSeq;
             buf[size++] = 0x00; // reserved
             buf[size++] = 0x00; // reserved
             buf[size++] = 0x00; // reserved
@@ -471,7 +467,7 @@ namespace Sybedor.Api.RFID
             byte[] param = new byte[8];
             param[5] = FELICA_SMARTTAG_DRAW_USE_LAYOUT;
             param[6] = (byte) layout;
-            param[7] = (byte) 0x01;
+            param[7] = 0x01;
             SmartTagCommand(0xA0, 0x01, 0x01, param, 0, null);
         }
 

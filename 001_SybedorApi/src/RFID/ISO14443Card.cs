@@ -121,7 +121,7 @@ namespace Sybedor.Api.RFID
             byte[] req = new byte[32];
             int offs = 0;
 
-            req[offs++] = (byte) MF_SELECT;
+            req[offs++] = MF_SELECT;
             Array.Copy(uid, 0, req, offs, uid.Length);
             offs += uid.Length;
 
@@ -198,7 +198,7 @@ namespace Sybedor.Api.RFID
             byte[] req = new byte[32];
             int offs = 0;
 
-            req[offs++] = (byte) MF_READ16;
+            req[offs++] = MF_READ16;
             req[offs++] = (byte) address;
 
             try
@@ -222,7 +222,7 @@ namespace Sybedor.Api.RFID
             byte[] req = new byte[32];
             int offs = 0;
 
-            req[offs++] = (byte) MF_WRITE16;
+            req[offs++] = MF_WRITE16;
             req[offs++] = (byte) address;
             Array.Copy(data, 0, req, offs, data.Length);
             offs += data.Length;
@@ -244,7 +244,7 @@ namespace Sybedor.Api.RFID
             byte[] req = new byte[32];
             int offs = 0;
 
-            req[offs++] = (byte) MF_WRITE4;
+            req[offs++] = MF_WRITE4;
             req[offs++] = (byte) address;
             Array.Copy(data, 0, req, offs, data.Length);
             offs += data.Length;
@@ -280,7 +280,7 @@ namespace Sybedor.Api.RFID
 
         private void Halt()
         {
-            byte[] req = new byte[2] {(byte) MF_HALT, 0x00};
+            byte[] req = new byte[2] {MF_HALT, 0x00};
             mSelectNeeded = true;  		
             mModule.TransmitCard(channel, req, req.Length);
         }

@@ -161,8 +161,7 @@ namespace Sybedor.Api.RFID
                     // Brisavan64 verification
                     if (exception.ErrorCode == ErrorCodes.ETIMEOUT && brisavan64Card)
                     {
-                        int n = 1;
-                        byte[] block = Read(startBlock, n);
+                        byte[] block = Read(startBlock, 1);
                         if (block.Length < blockSize)
                         {
                             throw new RFIDException(ErrorCodes.EFAILED);

@@ -273,8 +273,7 @@ namespace Sybedor.Api.RFID {
 			}
 		}
 		private byte[] Transmit(int channel, int command) {
-			byte[] data = new byte[0];
-			return Transmit(channel, command, data);
+			return Transmit(channel, command, new byte[0]);
 		}
 
 		/**
@@ -295,9 +294,9 @@ namespace Sybedor.Api.RFID {
 			// returned.
 			byte[] packet = Transmit(channel, RC663_COMMAND_TRANSCEIVE, data);
 			if (channel == CHANNEL_FELICA) {
-				byte[] data1 = new byte[packet.Length - 1];
-				Array.Copy(packet, 1, data1, 0, data1.Length);
-				packet = data1;
+				byte[] response = new byte[packet.Length - 1];
+				Array.Copy(packet, 1, response, 0, response.Length);
+				packet = response;
 			}
 			return packet;
 		}
@@ -316,9 +315,9 @@ namespace Sybedor.Api.RFID {
 		 *             if card returns an error
 		 */
 		public byte[] TransmitCard(int channel, byte[] data, int length) {
-			byte[] data1 = new byte[length];
-			Array.Copy(data, 0, data1, 0, length);
-			return TransmitCard(channel, data1);
+			byte[] body = new byte[length];
+			Array.Copy(data, 0, body, 0, length);
+			return TransmitCard(channel, body);
 		}
 
 		/// <summary>
@@ -405,8 +404,8 @@ namespace Sybedor.Api.RFID {
 			byte[] data = new byte[4];
 			data[0] = (byte) (mSupportedCards >> 8); /* supported cards */
 			data[1] = (byte) (mSupportedCards); /* supported cards */
-			data[2] = (byte) (0x00); /* returns only UID */
-			data[3] = (byte) (200); /* polling timeout */
+			data[2] = 0x00; /* returns only UID */
+			data[3] = 200; /* polling timeout */
 			Transmit(CHANNEL_MAIN, RC663_MAIN_INIT, data);		
 		}
 

@@ -64,7 +64,7 @@ namespace Sybedor.Api.Pinpad
         public const int BARCODE_LAST = 59;
         public const int BARCODE_UNKNOWN = -1;
 
-        private int mType = -1;
+        private int mType = BARCODE_UNKNOWN;
         private byte[] mData = new byte[0];
         private bool mIsOpticonEngine = false;
 
@@ -262,8 +262,7 @@ namespace Sybedor.Api.Pinpad
 
         public static Barcode Parse(byte[] input)
         {
-            Barcode result = new Barcode(input, true);
-            return result;
+            return new Barcode(input, true);
         }
 
         public int Type
@@ -277,67 +276,67 @@ namespace Sybedor.Api.Pinpad
             {
                 switch (this.Type)
                 {
-                    case 0: return "ALL";
-                    case 1: return "UPCA";
-                    case 2: return "CODABAR";
-                    case 3: return "CODE25 NI2OF5";
-                    case 4: return "CODE25 I2OF5";
-                    case 5: return "CODE39";
-                    case 6: return "CODE93";
-                    case 7: return "CODE128";
-                    case 8: return "CODE11";
-                    case 9: return "CPCBINARY";
-                    case 10: return "DUN14";
-                    case 11: return "EAN2";
-                    case 12: return "EAN5";
-                    case 13: return "EAN8";
-                    case 14: return "EAN13";
-                    case 15: return "EAN128";
-                    case 16: return "GS1 DATABAR";
-                    case 17: return "ITF14";
-                    case 18: return "LATENT IMAGE";
-                    case 19: return "PHARMACODE";
-                    case 20: return "PLANET";
-                    case 21: return "POSTNET";
-                    case 22: return "INTELLIGENT MAIL";
-                    case 23: return "MSI PLESSEY";
-                    case 24: return "POSTBAR";
-                    case 25: return "RM4SCC";
-                    case 26: return "TELEPEN";
-                    case 27: return "UK PLESSEY";
-                    case 28: return "PDF417";
-                    case 29: return "MICROPDF417";
-                    case 30: return "DATAMATRIX";
-                    case 31: return "AZTEK";
-                    case 32: return "QRCODE";
-                    case 33: return "MAXICODE";
-                    case 34: return "RESERVED 1";
-                    case 35: return "RESERVED 2";
-                    case 36: return "RESERVED 3";
-                    case 37: return "RESERVED 4";
-                    case 38: return "RESERVED 5";
-                    case 39: return "UPCA 2";
-                    case 40: return "UPCA 5";
-                    case 41: return "UPCE";
-                    case 42: return "UPCE 2";
-                    case 43: return "UPCE 5";
-                    case 44: return "EAN13 2";
-                    case 45: return "EAN13 5";
-                    case 46: return "EAN8 2";
-                    case 47: return "EAN8 5";
-                    case 48: return "CODE39 FULL";
-                    case 49: return "ITA PHARMA";
-                    case 50: return "CODABAR ABC";
-                    case 51: return "CODABAR CX";
-                    case 52: return "SCODE";
-                    case 53: return "MATRIX 2OF5";
-                    case 54: return "IATA";
-                    case 55: return "KOREAN POSTAL";
-                    case 56: return "CCA";
-                    case 57: return "CCB";
-                    case 58: return "CCC";
-                    case 59: return "LAST";
-                    case -1: return "UNKNOWN";
+                    case BARCODE_ALL: return "ALL";
+                    case BARCODE_UPCA: return "UPCA";
+                    case BARCODE_CODABAR: return "CODABAR";
+                    case BARCODE_CODE25_NI2OF5: return "CODE25 NI2OF5";
+                    case BARCODE_CODE25_I2OF5: return "CODE25 I2OF5";
+                    case BARCODE_CODE39: return "CODE39";
+                    case BARCODE_CODE93: return "CODE93";
+                    case BARCODE_CODE128: return "CODE128";
+                    case BARCODE_CODE11: return "CODE11";
+                    case BARCODE_CPCBINARY: return "CPCBINARY";
+                    case BARCODE_DUN14: return "DUN14";
+                    case BARCODE_EAN2: return "EAN2";
+                    case BARCODE_EAN5: return "EAN5";
+                    case BARCODE_EAN8: return "EAN8";
+                    case BARCODE_EAN13: return "EAN13";
+                    case BARCODE_EAN128: return "EAN128";
+                    case BARCODE_GS1DATABAR: return "GS1 DATABAR";
+                    case BARCODE_ITF14: return "ITF14";
+                    case BARCODE_LATENT_IMAGE: return "LATENT IMAGE";
+                    case BARCODE_PHARMACODE: return "PHARMACODE";
+                    case BARCODE_PLANET: return "PLANET";
+                    case BARCODE_POSTNET: return "POSTNET";
+                    case BARCODE_INTELLIGENT_MAIL: return "INTELLIGENT MAIL";
+                    case BARCODE_MSI_PLESSEY: return "MSI PLESSEY";
+                    case BARCODE_POSTBAR: return "POSTBAR";
+                    case BARCODE_RM4SCC: return "RM4SCC";
+                    case BARCODE_TELEPEN: return "TELEPEN";
+                    case BARCODE_UK_PLESSEY: return "UK PLESSEY";
+                    case BARCODE_PDF417: return "PDF417";
+                    case BARCODE_MICROPDF417: return "MICROPDF417";
+                    case BARCODE_DATAMATRIX: return "DATAMATRIX";
+                    case BARCODE_AZTEK: return "AZTEK";
+                    case BARCODE_QRCODE: return "QRCODE";
+                    case BARCODE_MAXICODE: return "MAXICODE";
+                    case BARCODE_RESERVED1: return "RESERVED 1";
+                    case BARCODE_RESERVED2: return "RESERVED 2";
+                    case BARCODE_RESERVED3: return "RESERVED 3";
+                    case BARCODE_RESERVED4: return "RESERVED 4";
+                    case BARCODE_RESERVED5: return "RESERVED 5";
+                    case BARCODE_UPCA_2: return "UPCA 2";
+                    case BARCODE_UPCA_5: return "UPCA 5";
+                    case BARCODE_UPCE: return "UPCE";
+                    case BARCODE_UPCE_2: return "UPCE 2";
+                    case BARCODE_UPCE_5: return "UPCE 5";
+                    case BARCODE_EAN13_2: return "EAN13 2";
+                    case BARCODE_EAN13_5: return "EAN13 5";
+                    case BARCODE_EAN8_2: return "EAN8 2";
+                    case BARCODE_EAN8_5: return "EAN8 5";
+                    case BARCODE_CODE39_FULL: return "CODE39 FULL";
+                    case BARCODE_ITA_PHARMA: return "ITA PHARMA";
+                    case BARCODE_CODABAR_ABC: return "CODABAR ABC";
+                    case BARCODE_CODABAR_CX: return "CODABAR CX";
+                    case BARCODE_SCODE: return "SCODE";
+                    case BARCODE_MATRIX_2OF5: return "MATRIX 2OF5";
+                    case BARCODE_IATA: return "IATA";
+                    case BARCODE_KOREAN_POSTAL: return "KOREAN POSTAL";
+                    case BARCODE_CCA: return "CCA";
+                    case BARCODE_CCB: return "CCB";
+                    case BARCODE_CCC: return "CCC";
+                    case BARCODE_LAST: return "LAST";
+                    case BARCODE_UNKNOWN: return "UNKNOWN";
                 }
                 return "UNSPECIFIED";
             }

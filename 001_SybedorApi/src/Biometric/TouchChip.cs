@@ -38,7 +38,7 @@ namespace Sybedor.Api.Biometric {
         /// no digits, or with nothing after the digits, yields an empty array.
         /// </summary>
         private byte[] ParseResponse(byte[] response) {
-            int slot = 0;
+            int status = 0;
             int index = 0;
             for(; index < response.Length; index++) {
                 int c = response[index] & 0xFF;
@@ -47,15 +47,15 @@ namespace Sybedor.Api.Biometric {
 		    for (;index<response.Length;index ++) {
                 int c = response[index] & 0xFF;
 			    if (c >= 0x30 && c <= 0x39) {
-				    slot = slot * 10 + c - (int) 0x30;
+				    status = status * 10 + c - 0x30;
 			    }
                 else {
 				    index ++;
 				    break;
 			    }
 		    }
-            if(slot!=0) {
-                throw new TouchChipException(-slot);
+            if(status!=0) {
+                throw new TouchChipException(-status);
             }
 		    byte[] data = new byte[response.Length - index];
             Array.Copy(response, index, data, 0, data.Length);		    
@@ -77,7 +77,7 @@ namespace Sybedor.Api.Biometric {
 				throw new ArgumentException("The parameter 'identity' contains too much data");
 			}
 		    MemoryStream os = new MemoryStream();
-		    os.WriteByte((byte) 0xA1);
+		    os.WriteByte(0xA1);
 		    os.WriteByte((byte) identity.Length);
 		    os.Write(identity, 0, identity.Length);
 		    byte[] response = Transmit(os.ToArray());
@@ -92,7 +92,7 @@ namespace Sybedor.Api.Biometric {
         /// </summary>
         public void DeleteIdentity(int slot) {
             MemoryStream os = new MemoryStream();
-            os.WriteByte((byte) 0xA2);
+            os.WriteByte(0xA2);
             os.WriteByte((byte) slot);
             byte[] response = Transmit(os.ToArray());
             ParseResponse(response);
@@ -104,7 +104,7 @@ namespace Sybedor.Api.Biometric {
         /// </summary>
         public Identity CheckIdentity() {
             MemoryStream os = new MemoryStream();
-            os.WriteByte((byte) 0xA3);
+            os.WriteByte(0xA3);
             byte[] response = Transmit(os.ToArray());
             byte[] data = ParseResponse(response);
             return new Identity(data);
@@ -115,7 +115,7 @@ namespace Sybedor.Api.Biometric {
 	    /// </summary>
 	    public int []ListSlots() {	
             MemoryStream os = new MemoryStream();
-            os.WriteByte((byte) 0xA4);
+            os.WriteByte(0xA4);
             byte[] response = Transmit(os.ToArray());
             String []slots = ParseResponseAsString(response).Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
             int []result = new int[slots.Length];
@@ -146,12 +146,11 @@ namespace Sybedor.Api.Biometric {
                     handler(totalBytes, offset, data);
                 }
             }
-            AnsiIso ansiIso = new AnsiIso(image, imageFormat == IMAGE_FORMAT_ISO);
-            return ansiIso;
+            return new AnsiIso(image, imageFormat == IMAGE_FORMAT_ISO);
         }
         private int GetIdentity(int imageSize, int imageFormat, int imageCompression) {
             MemoryStream os = new MemoryStream();
-            os.WriteByte((byte) 0xA6);
+            os.WriteByte(0xA6);
             os.WriteByte((byte) imageSize);
             os.WriteByte((byte) imageFormat);
             os.WriteByte((byte) imageCompression);
@@ -159,18 +158,17 @@ namespace Sybedor.Api.Biometric {
                 byte[] data = ParseResponse(response);
                 // The first four payload bytes hold the image size, most significant byte first,
                 // so 00 00 13 88 gives 5000.
-                int length = ((int) (data[0] & 0xFF) << 24) |
-                    ((int) (data[1] & 0xFF) << 16) |
-                    ((int) (data[2] & 0xFF) << 8) |
-                    ((int) (data[3] & 0xFF));
-            return length;
+                return ((data[0] & 0xFF) << 24) |
+                    ((data[1] & 0xFF) << 16) |
+                    ((data[2] & 0xFF) << 8) |
+                    (data[3] & 0xFF);
         }
         /// <summary>
         /// The offset and the length are each sent as four big-endian bytes after the command code.
         /// </summary>
         private byte[] GetImageData(int offset, int length) {
             MemoryStream os = new MemoryStream();
-            os.WriteByte((byte) 0xA7);
+            os.WriteByte(0xA7);
             os.WriteByte((byte) (offset >> 24));
             os.WriteByte((byte) (offset >> 16));
             os.WriteByte((byte) (offset >> 8));
@@ -180,41 +178,38 @@ namespace Sybedor.Api.Biometric {
             os.WriteByte((byte) (length >> 8));
             os.WriteByte((byte) (length >> 0));
             byte[] response = Transmit(os.ToArray());
-            byte[] data = ParseResponse(response);
-            return data;
+            return ParseResponse(response);
         }
         public void WipeIdentity() {
             MemoryStream os = new MemoryStream();
-            os.WriteByte((byte) 0xA8);
+            os.WriteByte(0xA8);
             byte[] response = Transmit(os.ToArray());
             ParseResponse(response);
         }
         public String GetLibraryInformation() {
             MemoryStream os = new MemoryStream();
-            os.WriteByte((byte) 0xA9);
+            os.WriteByte(0xA9);
             byte[] response = Transmit(os.ToArray());						
             byte[] data = ParseResponse(response);
             return Encoding.UTF8.GetString(data, 0, data.Length);
         }
         public byte[] GetTemplate(int format) {
             MemoryStream os = new MemoryStream();
-            os.WriteByte((byte) 0xAA);
+            os.WriteByte(0xAA);
 			os.WriteByte((byte) format);
 			byte[] response = Transmit(os.ToArray());						
-			byte[] data = ParseResponse(response);
-			return data;
+			return ParseResponse(response);
         }
         /// <summary>
         /// Here the slot byte is sent before the format byte.
         /// </summary>
         public byte[] GetTemplate(int format, int slot) {
 			MemoryStream os = new MemoryStream();
-			os.WriteByte((byte) 0xAB);
+			os.WriteByte(0xAB);
             os.WriteByte((byte) slot);
 			os.WriteByte((byte) format);
 			byte[] response = Transmit(os.ToArray());						
-			byte[] data = ParseResponse(response);
-			return data;
+			return ParseResponse(response);
         }
         /// <summary>
         /// The template length is sent as four big-endian bytes ahead of the data, and the reply
@@ -222,7 +217,7 @@ namespace Sybedor.Api.Biometric {
         /// </summary>
         public int SetTemplate(int format, byte[] data) {
             MemoryStream os = new MemoryStream();
-			os.WriteByte((byte) 0xAC);
+			os.WriteByte(0xAC);
 			os.WriteByte((byte) format);
             os.WriteByte((byte) (data.Length >> 24));
             os.WriteByte((byte) (data.Length >> 16));
@@ -247,7 +242,7 @@ namespace Sybedor.Api.Biometric {
                 for(index = 0; index < response.Length; index++) {
                     int c = response[index] & 0xFF;
                     if(c>=0x30 && c<= 0x39) {
-                        mSlot = mSlot * 10 + c - (int) 0x30;
+                        mSlot = mSlot * 10 + c - 0x30;
                     }     
                     else {
                         index ++;

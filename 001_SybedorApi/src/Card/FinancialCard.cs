@@ -21,26 +21,26 @@ namespace Sybedor.Api.Card {
 			// after that single '^'.
 			if (data.StartsWith("%B")) {
 				int offsetNumberEnd = data.IndexOf('^');
-				int offsetExpEnd = data.LastIndexOf('^');
+				int offsetNameEnd = data.LastIndexOf('^');
 				if (offsetNumberEnd > 0) {
 					mNumber = data.Substring(2,offsetNumberEnd - 2);
 				}
-				if (offsetNumberEnd < offsetExpEnd) {
-					mName = data.Substring(offsetNumberEnd + 1, offsetExpEnd - offsetNumberEnd - 1).Trim();
+				if (offsetNumberEnd < offsetNameEnd) {
+					mName = data.Substring(offsetNumberEnd + 1, offsetNameEnd - offsetNumberEnd - 1).Trim();
 				}
-				if (offsetExpEnd > 0 && offsetExpEnd + 4 < data.Length) {
+				if (offsetNameEnd > 0 && offsetNameEnd + 4 < data.Length) {
 					// Each digit comes from the low four bits of its character, so '2' (0x32)
 					// counts as 2.
-					mExpiryYear = (data[offsetExpEnd + 1] & 0x0F) * 10 + (data[offsetExpEnd + 2] & 0x0F);
-					mExpiryMonth = (data[offsetExpEnd + 3] & 0x0F) * 10 + (data[offsetExpEnd + 4] & 0x0F);
+					mExpiryYear = (data[offsetNameEnd + 1] & 0x0F) * 10 + (data[offsetNameEnd + 2] & 0x0F);
+					mExpiryMonth = (data[offsetNameEnd + 3] & 0x0F) * 10 + (data[offsetNameEnd + 4] & 0x0F);
 				}
 			}
 			else if (data.StartsWith(";")) {
-				int offsetStart = data.IndexOf('=');
-				if (offsetStart > 0 && offsetStart + 4 < data.Length) {
-					mNumber = data.Substring(1, offsetStart - 1);
-					mExpiryYear = (data[offsetStart + 1] & 0x0F) * 10 + (data[offsetStart + 2] & 0x0F);
-					mExpiryMonth = (data[offsetStart + 3] & 0x0F) * 10 + (data[offsetStart + 4] & 0x0F);
+				int offsetNumberEnd = data.IndexOf('=');
+				if (offsetNumberEnd > 0 && offsetNumberEnd + 4 < data.Length) {
+					mNumber = data.Substring(1, offsetNumberEnd - 1);
+					mExpiryYear = (data[offsetNumberEnd + 1] & 0x0F) * 10 + (data[offsetNumberEnd + 2] & 0x0F);
+					mExpiryMonth = (data[offsetNumberEnd + 3] & 0x0F) * 10 + (data[offsetNumberEnd + 4] & 0x0F);
 				}
 			}
 		}

@@ -110,12 +110,12 @@ namespace Sybedor.Api.Util
 			Array.Copy(ksn, 0, temp, 8, 8);
 			temp[15] = (byte) (temp[15] & 0xE0);
 
-			byte[] key = { 
-				(byte) 0xC0, (byte) 0xC0, (byte) 0xC0, (byte) 0xC0, 0x00, 0x00, 0x00, 0x00, 
-                (byte) 0xC0, (byte) 0xC0, (byte) 0xC0, (byte) 0xC0, 0x00, 0x00, 0x00, 0x00 
+			byte[] xorKey = { 
+				0xC0, 0xC0, 0xC0, 0xC0, 0x00, 0x00, 0x00, 0x00, 
+                0xC0, 0xC0, 0xC0, 0xC0, 0x00, 0x00, 0x00, 0x00 
 			};
 
-			Memxor(temp2, 0, bdk, 0, key, 0, key.Length);
+			Memxor(temp2, 0, bdk, 0, xorKey, 0, xorKey.Length);
 			
 			// Encrypt last 8 bytes of KSN
 			DES.Encrypt3ECB(temp2, temp, 8, 8, temp, 8);
@@ -128,9 +128,9 @@ namespace Sybedor.Api.Util
 			byte[] temp = new byte[8];
 			byte[] temp2 = new byte[8];
 			byte[] leftKey = new byte[8];
-			byte[] rightKey = new byte[16];
+			byte[] currentKey = new byte[16];
 
-			Memcpy(rightKey, 0, ipek, 0, 16);
+			Memcpy(currentKey, 0, ipek, 0, 16);
 			Memcpy(temp, 0, ksn, 2, 6);
 			temp[5] = (byte) (temp[5] &~0x1F);
 			int shiftRegister = ((ksn[ksn.Length - 3] & 0x1F) << 16) | ((ksn[ksn.Length - 2] & 0xFF) << 8) | (ksn[ksn.Length - 1] & 0xFF);
@@ -138,35 +138,35 @@ namespace Sybedor.Api.Util
 
 			int mask = 0x100000;
 			byte[] xorKey = { 
-				(byte) 0xC0, (byte) 0xC0, (byte) 0xC0, (byte) 0xC0, 
+				0xC0, 0xC0, 0xC0, 0xC0, 
                 0x00, 0x00, 0x00, 0x00, 
-                (byte) 0xC0, (byte) 0xC0, (byte) 0xC0, (byte) 0xC0, 
+                0xC0, 0xC0, 0xC0, 0xC0, 
                 0x00, 0x00, 0x00, 0x00
 			};
 			while (mask != 0) 
 			{
 				if ((mask & shiftRegister) != 0) 
 				{
-					temp[5] = (byte) (temp[5] | (byte) ((mask >> 16) & 0xFF));
-					temp[6] = (byte) (temp[6] | (byte) ((mask >> 8) & 0xFF));
-					temp[7] = (byte) (temp[7] | (byte) (mask & 0xFF));
+					temp[5] = (byte) (temp[5] | ((mask >> 16) & 0xFF));
+					temp[6] = (byte) (temp[6] | ((mask >> 8) & 0xFF));
+					temp[7] = (byte) (temp[7] | (mask & 0xFF));
 
 					// Right half
-					Memxor(temp2, 0, rightKey, 8, temp, 0, 8);
-					EncryptDES(temp2, 0, temp2, 0, 8, rightKey, 0);
-					Memxor(temp2, 0, temp2, 0, rightKey, 8, 8);
+					Memxor(temp2, 0, currentKey, 8, temp, 0, 8);
+					EncryptDES(temp2, 0, temp2, 0, 8, currentKey, 0);
+					Memxor(temp2, 0, temp2, 0, currentKey, 8, 8);
 					   
 					// Generate new key
-					Memxor(rightKey, 0, rightKey, 0, xorKey, 0, xorKey.Length);
+					Memxor(currentKey, 0, currentKey, 0, xorKey, 0, xorKey.Length);
 					
 					// Left half
-					Memxor(leftKey, 0, rightKey, 8, temp, 0, 8);
-					EncryptDES(leftKey, 0, leftKey, 0, 8, rightKey, 0);
-					Memxor(leftKey, 0, leftKey, 0, rightKey, 8, 8);
+					Memxor(leftKey, 0, currentKey, 8, temp, 0, 8);
+					EncryptDES(leftKey, 0, leftKey, 0, 8, currentKey, 0);
+					Memxor(leftKey, 0, leftKey, 0, currentKey, 8, 8);
 					
 					// Store key
-					Memcpy(rightKey, 8, temp2, 0, 8);
-					Memcpy(rightKey, 0, leftKey, 0, 8);
+					Memcpy(currentKey, 8, temp2, 0, 8);
+					Memcpy(currentKey, 0, leftKey, 0, 8);
 
 				}
 				mask >>= 1;
@@ -178,7 +178,7 @@ namespace Sybedor.Api.Util
 			Memset(leftKey, 0, 0, leftKey.Length);
 
 			// Output key
-			return rightKey;
+			return currentKey;
 		}
 
 		public static byte[] CalculateDataKey(byte[] ksn, byte[] ipek) 

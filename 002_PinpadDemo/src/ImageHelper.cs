@@ -11,10 +11,10 @@ namespace PinpadDemo
             int pixelCount = width * height;
             for (int i = 0; i < pixelCount; i++)
             {
-                int red = (argb[i] >> 0x10) & 0xff;
+                int red = (argb[i] >> 16) & 0xff;
                 int green = (argb[i] >> 8) & 0xff;
                 int blue = argb[i] & 0xff;
-                int gray = ((((red * 0x13) + (green * 0x26)) + (blue * 7)) >> 6) & 0xff;
+                int gray = ((red * 19 + green * 38 + blue * 7) >> 6) & 0xff;
                 argb[i] = gray;
             }
         }
@@ -33,7 +33,7 @@ namespace PinpadDemo
                     int error;
                     int value;
                     int pixel = grayscale[offset];
-                    if (pixel < 0x80)
+                    if (pixel < 128)
                     {
                         grayscale[offset] = 0;
                         error = pixel - 0;
@@ -45,7 +45,7 @@ namespace PinpadDemo
                     }
                     if (x != lastColumn)
                     {
-                        value = grayscale[offset + 1] + (error * 7) / 0x10;
+                        value = grayscale[offset + 1] + (error * 7) / 16;
                         value = (value < 0) ? 0 : ((value > 0xff) ? 0xff : value);
                         grayscale[offset + 1] = value;
                     }
@@ -55,11 +55,11 @@ namespace PinpadDemo
                         int weightIndex = 0;
                         while (dx <= 1)
                         {
-                            if (((x + dx) >= 0) && ((x + dx) < width))
+                            if (x + dx >= 0 && x + dx < width)
                             {
-                                value = grayscale[(offset + width) + dx] + ((error * weights[weightIndex]) / 0x10);
+                                value = grayscale[offset + width + dx] + (error * weights[weightIndex]) / 16;
                                 value = (value < 0) ? 0 : ((value > 0xff) ? 0xff : value);
-                                grayscale[(offset + width) + dx] = value;
+                                grayscale[offset + width + dx] = value;
                             }
                             dx++;
                             weightIndex++;
@@ -71,17 +71,14 @@ namespace PinpadDemo
             }
         }
 
-        public static
-        int[] GetArgb(Bitmap bitmap)
+        public static int[] GetArgb(Bitmap bitmap)
         {
-            PixelFormat format = PixelFormat.Format32bppRgb;
             Rectangle rect = new Rectangle(0, 0, bitmap.Width, bitmap.Height);
-            BitmapData bitmapdata = bitmap.LockBits(rect, ImageLockMode.ReadOnly, format);
-            System.IntPtr scan0 = bitmapdata.Scan0;
-            int[] destination = new int[bitmap.Width * bitmap.Height];
-            Marshal.Copy(scan0, destination, 0, destination.Length);
-            bitmap.UnlockBits(bitmapdata);
-            return destination;
+            BitmapData bitmapData = bitmap.LockBits(rect, ImageLockMode.ReadOnly, PixelFormat.Format32bppRgb);
+            int[] argb = new int[bitmap.Width * bitmap.Height];
+            Marshal.Copy(bitmapData.Scan0, argb, 0, argb.Length);
+            bitmap.UnlockBits(bitmapData);
+            return argb;
         }
 
         public static int[] GetMonochromeData(Bitmap bitmap, bool dither)

@@ -143,7 +143,7 @@ namespace Sybedor.Api.RFID {
                     } catch (IOException) {
                     }
                 }
-            };			
+            }
         }
 
 		/**
